@@ -421,14 +421,15 @@ namespace ROR_O
 
         // Sections read as stacked cards: a divider between every filled block, and never one with
         // its section absent.
-        internal static string Build(string badge, string load, string risk, string body)
+        // The body is the caveat, shown in red; the details are the plain description, last.
+        internal static string Build(string badge = null, string load = null, string body = null, string details = null)
         {
             var sb = new System.Text.StringBuilder();
             Append(sb, badge);
             Append(sb, load);
-            // An empty risk adds neither the colour wrapper nor a divider.
-            if (!string.IsNullOrEmpty(risk)) Append(sb, "<color=" + RiskColor + ">" + risk + "</color>");
-            Append(sb, body);
+            // An empty body adds neither the colour wrapper nor a divider.
+            if (!string.IsNullOrEmpty(body)) Append(sb, "<color=" + RiskColor + ">" + body + "</color>");
+            Append(sb, details);
             return sb.ToString();
         }
 

@@ -3,6 +3,11 @@ using System.IO;
 
 namespace ROR_O {
     /// <summary>
+    /// How much warmup work one frame takes on. Lazy is the default.
+    /// </summary>
+    internal enum WarmPace { Lazy, Faster }
+
+    /// <summary>
     /// The Warmup Pace setting. It replaces the old separate count settings for masters and effects.
     /// </summary>
     internal static class WarmPaceSettings {
