@@ -1,12 +1,13 @@
 using BepInEx;
 using BepInEx.Logging;
+using HarmonyLib;
 
 namespace ROR_O
 {
     /// <summary>
-    /// The plug-in that BepInEx starts. Awake binds the settings, registers the parts, applies the
-    /// patches and adds the components, in that order, then hands the held settings to Risk of
-    /// Options.
+    /// The plug-in that BepInEx starts. Awake binds the settings, registers the parts, holds the
+    /// remaining settings for Risk of Options, applies the patches and adds the components, in
+    /// that order.
     /// </summary>
     [BepInPlugin("net.examplemodder.plugin.roro", "ROR-O", "1.0.0")]
     [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
@@ -22,6 +23,15 @@ namespace ROR_O
             GlobalLogger = Logger;
 
             WarmPaceSettings.Bind(Config);
+
+            // One catalog for the entries that no Register call holds itself.
+            RiskOfOptionsIntegration.Hold(new RiskOfOptionsCatalog
+            {
+                WarmupPace = WarmPaceSettings.Entry,
+            });
+
+            var harmony = new Harmony(Info.Metadata.GUID);
+            harmony.PatchAll(typeof(RORO).Assembly);
 
             gameObject.AddComponent<LoadingProgressView>();
         }
