@@ -34,6 +34,8 @@ namespace ROR_O
             harmony.PatchAll(typeof(RORO).Assembly);
 
             gameObject.AddComponent<LoadingProgressView>();
+
+            RiskOfOptionsIntegration.Publish();
         }
     }
 }

@@ -22,7 +22,7 @@ namespace ROR_O.Tests
             // An old count above the Lazy limit, and no Warmup Pace yet: the start migrates it.
             File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "net.examplemodder.plugin.roro.cfg"),
                 "[Spawns]\nMasters Per Frame = 4\n");
-            Chainloader.Start(folder, typeof(RORO).Assembly);
+            Chainloader.Start(folder, typeof(RORO).Assembly, typeof(RiskOfOptions.ModSettingsManager).Assembly);
             return folder;
         });
 
