@@ -23,17 +23,20 @@ namespace ROR_O
             GlobalLogger = Logger;
 
             WarmPaceSettings.Bind(Config);
+            SteamP2PSettings.Bind(Config);
 
             // One catalog for the entries that no Register call holds itself.
             RiskOfOptionsIntegration.Hold(new RiskOfOptionsCatalog
             {
                 WarmupPace = WarmPaceSettings.Entry,
+                EnableNetworkDebug = SteamP2PSettings.DebugOverlayEntry,
             });
 
             var harmony = new Harmony(Info.Metadata.GUID);
             harmony.PatchAll(typeof(RORO).Assembly);
 
             gameObject.AddComponent<LoadingProgressView>();
+            gameObject.AddComponent<patches.NetworkDebugDriver>();
         }
     }
 }

@@ -7,6 +7,7 @@ using HarmonyLib;
 using Facepunch.Steamworks;
 using RoR2;
 using RoR2.Networking;
+using Steamworks;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -95,9 +95,11 @@ namespace UnityEngine
         {
             this.name = name;
             all.Add(this);
-            transform = new Transform();
+            // A Transform type among the components (RectTransform) is the object's transform.
+            Type transformType = Array.Find(components, typeof(Transform).IsAssignableFrom) ?? typeof(Transform);
+            transform = (Transform)Activator.CreateInstance(transformType);
             Attach(transform);
-            foreach (Type type in components) AddComponent(type);
+            foreach (Type type in components) if (type != transformType) AddComponent(type);
         }
 
         public bool activeSelf => activeSelfValue;
