@@ -85,6 +85,21 @@ namespace ROR_O.Tests
 
             internal string Text(ulong steamId) => Cards[steamId].nameLabel.text;
 
+            /// <summary>A lobby list row, 30 high, whose name label the game refreshes.</summary>
+            internal SocialUsernameLabel LobbyLabel(ulong steamId, string name)
+            {
+                var list = Add(new GameObject("lobby list", typeof(RectTransform), typeof(VerticalLayoutGroup)));
+                var row = new GameObject("row", typeof(RectTransform));
+                row.transform.SetParent(list.transform, false);
+                ((RectTransform)row.transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 30f);
+                var label = new GameObject("name", typeof(RectTransform), typeof(TMP_Text), typeof(SocialUsernameLabel));
+                label.transform.SetParent(row.transform, false);
+                ((RectTransform)label.transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 200f);
+                label.GetComponent<TMP_Text>().text = name;
+                label.GetComponent<SocialUsernameLabel>().userId = new CSteamID(steamId);
+                return label.GetComponent<SocialUsernameLabel>();
+            }
+
             internal void End()
             {
                 SteamP2PSettings.DebugOverlayEntry.Value = false;
@@ -118,7 +133,8 @@ namespace ROR_O.Tests
             try
             {
                 string build = RoR2Application.GetBuildId();
-                s.Lobby.MemberData[Host]["roro_ver"] = build;
+                // The host has written no version: the lobby's build id stands for it.
+                s.Lobby.CurrentLobbyData.Data["build_id"] = build;
                 PluginHost.Frames(1);
                 Assert.Equal(build, s.Lobby.GetMemberData(Local, "roro_ver"));
 
@@ -133,18 +149,14 @@ namespace ROR_O.Tests
                 PluginHost.Frames(65);
                 Assert.Equal("Bob" + Version(Red, "1.0.9"), s.Show(s.Cards[Peer], "Bob"));
 
-                var row = new GameObject("row", typeof(RectTransform));
-                s.Objects.Add(row);
-                row.transform.SetParent(new GameObject("lobby list", typeof(RectTransform), typeof(VerticalLayoutGroup)).transform, false);
-                s.Objects.Add(row.transform.parent.gameObject);
-                ((RectTransform)row.transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 30f);
-                var name = new GameObject("name", typeof(RectTransform), typeof(TMP_Text), typeof(SocialUsernameLabel));
-                name.transform.SetParent(row.transform, false);
-                var label = name.GetComponent<SocialUsernameLabel>();
-                label.userId = new CSteamID(Peer);
-                name.GetComponent<TMP_Text>().text = "Bob";
+                SocialUsernameLabel label = s.LobbyLabel(Peer, "Bob");
                 label.Refresh();
-                Assert.Equal("Bob" + Version(Red, "1.0.9"), name.GetComponent<TMP_Text>().text);
+                Assert.Equal("Bob" + Version(Red, "1.0.9"), label.GetComponent<TMP_Text>().text);
+
+                // A lost version of our own is written again by the periodic check.
+                s.Lobby.MemberData[Local].Remove("roro_ver");
+                PluginHost.Frames(310);
+                Assert.Equal(build, s.Lobby.GetMemberData(Local, "roro_ver"));
             }
             finally { s.End(); }
         }
@@ -177,6 +189,12 @@ namespace ROR_O.Tests
                 s.Manager.GetComponent<AllyCardManager>().SetLayoutVertical();
                 Assert.Equal(0f, s.Cards[Host].rectTransform.anchoredPosition.y);
                 Assert.Equal(-60f, s.Cards[Peer].rectTransform.anchoredPosition.y);
+                SocialUsernameLabel label = s.LobbyLabel(Peer, "Bob");
+                label.Refresh();
+                Assert.EndsWith(Link("to host · 120 ms · relay · up · q 1.5 KB"), label.GetComponent<TMP_Text>().text);
+                var row = (RectTransform)label.transform.parent;
+                Assert.Equal(50f, row.rect.height);
+                Assert.Equal(50f, row.GetComponent<LayoutElement>().preferredHeight);
 
                 // A new state shows on the next sample, and samples are 0.5 s apart.
                 SetSession(s.Client, Host, active: false, connecting: true);
