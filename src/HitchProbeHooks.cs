@@ -51,7 +51,7 @@ namespace ROR_O
                 return;
             }
             // Removes every patch made by this Harmony instance, not only the probes.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             installed = false;
         }
 

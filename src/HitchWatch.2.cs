@@ -42,6 +42,24 @@ namespace ROR_O
         }
     }
 
+    internal sealed partial class HitchWatch
+    {
+        // Player-loop markers: HitchWatch uses each type only as the PlayerLoopSystem.type of a
+        // system it inserts, so it can find and remove its own systems again.
+        private struct HitchFrameBegin { } private struct HitchUpdateStart { } private struct HitchUpdateEnd { }
+        private struct HitchLateEnd { } private struct HitchFixedStart { } private struct HitchFixedEnd { }
+        private struct HitchPostLateEnd { } private struct HitchPhysicsBegin { } private struct HitchPhysicsEnd { }
+        private struct HitchParticlesBegin { } private struct HitchParticlesEnd { }
+        private struct HitchParticlesSyncBegin { } private struct HitchParticlesSyncEnd { }
+        private struct HitchAnimBegin { } private struct HitchAnimEnd { }
+        private struct HitchAnimSyncBegin { } private struct HitchAnimSyncEnd { }
+        private struct HitchCanvasBegin { } private struct HitchCanvasEnd { }
+        private struct HitchSkinBegin { } private struct HitchSkinEnd { }
+        private struct HitchFinishBegin { } private struct HitchFinishEnd { }
+        private struct HitchRenderersBegin { } private struct HitchRenderersEnd { }
+        private struct HitchPresentBegin { } private struct HitchPresentEnd { }
+    }
+
     static class HitchWatchStartup
     {
         public static void Register(RORO plugin)

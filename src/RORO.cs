@@ -24,6 +24,8 @@ namespace ROR_O
 
             WarmPaceSettings.Bind(Config);
 
+            HitchWatchStartup.Register(this);
+
             // One catalog for the entries that no Register call holds itself.
             RiskOfOptionsIntegration.Hold(new RiskOfOptionsCatalog
             {

@@ -51,6 +51,7 @@ namespace UnityEngine
         public Rect Position;
         public string Text;
         public Color Color;
+        public Color Background;
         public override string ToString() => Kind + " " + Position + " " + Text;
     }
 
@@ -58,6 +59,7 @@ namespace UnityEngine
     {
         public static GUISkin skin { get; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
         public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
@@ -67,7 +69,7 @@ namespace UnityEngine
         static void Keep(string kind, Rect position, string text)
         {
             if (Event.current == null || Event.current.type != EventType.Repaint) return;
-            Drawn.Add(new GUIDrawn { Kind = kind, Position = position, Text = text ?? "", Color = color });
+            Drawn.Add(new GUIDrawn { Kind = kind, Position = position, Text = text ?? "", Color = color, Background = backgroundColor });
         }
 
         public static void Label(Rect position, string text) => Keep("Label", position, text);

@@ -23,7 +23,9 @@ namespace UnityEngine.LowLevel
     {
         static PlayerLoopSystem current = GetDefaultPlayerLoop();
 
-        public static PlayerLoopSystem GetCurrentPlayerLoop() => current;
+        // A copy, as Unity hands out: a change takes effect through SetPlayerLoop, from the next frame.
+        public static PlayerLoopSystem GetCurrentPlayerLoop() => Copy(current);
+        static PlayerLoopSystem Copy(PlayerLoopSystem s) { s.subSystemList = s.subSystemList == null ? null : Array.ConvertAll(s.subSystemList, Copy); return s; }
         public static void SetPlayerLoop(PlayerLoopSystem loop) => current = loop;
 
         public static PlayerLoopSystem GetDefaultPlayerLoop()
@@ -107,7 +109,7 @@ namespace UnityEngine
             [typeof(FixedUpdate.ScriptRunBehaviourFixedUpdate)] = () => SendAll("FixedUpdate"),
             [typeof(Update.ScriptRunBehaviourUpdate)] = () => { RunStarts(); SendAll("Update"); },
             [typeof(PreLateUpdate.ScriptRunBehaviourLateUpdate)] = () => SendAll("LateUpdate"),
-            [typeof(PostLateUpdate.FinishFrameRendering)] = () => GUI.RunPass(SendAll),
+            [typeof(PostLateUpdate.FinishFrameRendering)] = () => { Camera.RaiseRenderCallbacks(); GUI.RunPass(SendAll); },
         };
 
         internal static void Register(Behaviour b) { lock (behaviours) behaviours.Add(b); }
