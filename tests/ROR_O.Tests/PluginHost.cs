@@ -22,6 +22,8 @@ namespace ROR_O.Tests
             // An old count above the Lazy limit, and no Warmup Pace yet: the start migrates it.
             File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "net.examplemodder.plugin.roro.cfg"),
                 "[Spawns]\nMasters Per Frame = 4\n");
+            // A profiler dump from an earlier session: the dump notice must not announce it.
+            File.WriteAllText(Path.Combine(folder, "MonoProfilerOutput_before.csv"), "old");
             Chainloader.Start(folder, typeof(RORO).Assembly);
             return folder;
         });
