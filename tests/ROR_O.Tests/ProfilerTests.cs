@@ -129,6 +129,8 @@ namespace ROR_O.Tests
         {
             ConfigEntry<int> fps = HitchWatchSettings.TargetFpsEntry;
             int saved = fps.Value;
+            Assert.Contains("[Profiler]", PluginHost.ConfigText);
+            Assert.Contains("Enable Mono Profiler = false", PluginHost.ConfigText);
             try
             {
                 fps.Value = 20;
