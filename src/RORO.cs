@@ -24,6 +24,8 @@ namespace ROR_O
 
             WarmPaceSettings.Bind(Config);
 
+            patches.ReuseSmoothTrailMeshPatch.Register(this);
+
             // One catalog for the entries that no Register call holds itself.
             RiskOfOptionsIntegration.Hold(new RiskOfOptionsCatalog
             {
@@ -32,6 +34,7 @@ namespace ROR_O
 
             var harmony = new Harmony(Info.Metadata.GUID);
             harmony.PatchAll(typeof(RORO).Assembly);
+            patches.OptimizeSphereSearch.Install(harmony);
 
             gameObject.AddComponent<LoadingProgressView>();
         }
