@@ -26,6 +26,7 @@ namespace ROR_O
             WarmPaceSettings.Bind(Config);
             SteamP2PSettings.Bind(Config);
 
+            ReuseSmoothTrailMeshPatch.Register(this);
             HitchWatchStartup.Register(this);
 
             // One catalog for the entries that no Register call holds itself.
@@ -37,6 +38,7 @@ namespace ROR_O
 
             var harmony = new Harmony(Info.Metadata.GUID);
             harmony.PatchAll(typeof(RORO).Assembly);
+            OptimizeSphereSearch.Install(harmony);
 
             gameObject.AddComponent<LoadingProgressView>();
             gameObject.AddComponent<NetworkDebugDriver>();

@@ -10,19 +10,11 @@ namespace RoR2
     public partial class SphereSearch
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public SphereSearch RefreshCandidates() => this;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public SphereSearch OrderCandidatesByDistance() => this;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public SphereSearch FilterCandidatesByDistinctHurtBoxEntities() => this;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SphereSearch FilterCandidatesByHurtBoxTeam() => this;
     }
 
     public partial class RadialForce
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SearchForTargets(List<HurtBox> dest) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ApplyPullToHurtBox() { }
     }
