@@ -613,6 +613,10 @@ internal static partial class ParallelSnapshotGather
     private delegate void ProcessQueueDelegate(CharacterNetworkTransformManager instance);
 }
 
+// Player-loop identities of the two systems that Install inserts.
+internal struct ParallelSnapshotFixedTail { }
+internal struct ParallelSnapshotBeforePhysics { }
+
 // Flushes anything still queued before the networking LateUpdate.
 [HarmonyPatch(typeof(UnityEngine.Networking.NetworkCallbacks), "LateUpdate")]
 internal static class FlushParallelSnapshotsBeforeSendPatch
