@@ -26,6 +26,7 @@ namespace ROR_O
             WarmPaceSettings.Bind(Config);
             SteamP2PSettings.Bind(Config);
 
+            ParallelSnapshotGather.Register(this);
             ReuseSmoothTrailMeshPatch.Register(this);
             HitchWatchStartup.Register(this);
 
