@@ -7,7 +7,6 @@ using System.Runtime.ExceptionServices;
 using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
-using MonoMod.RuntimeDetour;
 using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine;

@@ -23,17 +23,35 @@ namespace ROR_O
             GlobalLogger = Logger;
 
             WarmPaceSettings.Bind(Config);
+            EffectRuntime.Bind(Config);
 
             // One catalog for the entries that no Register call holds itself.
             RiskOfOptionsIntegration.Hold(new RiskOfOptionsCatalog
             {
                 WarmupPace = WarmPaceSettings.Entry,
+                EffectsProfile = EffectRuntime.Profile,
+                EnableEffectWarmup = EffectRuntime.WarmEffects,
+                KeepEffectPools = EffectRuntime.KeepPoolsEntry,
+                KeepEffectCopiesActive = EffectRuntime.KeepCopiesActiveEntry,
+                ActiveParkLimit = EffectRuntime.ActiveParkLimitEntry,
+                WarmFullPeak = EffectRuntime.WarmFullPeakEntry,
+                WarmShaders = EffectRuntime.WarmShadersEntry,
+                WarmPeakCopies = EffectRuntime.WarmPeakCopiesEntry,
+                CullSecondaryEffects = EffectRuntime.CullSecondary,
+                EffectCullDistance = EffectRuntime.CullDistanceEntry,
+                CullEffectsOffScreen = EffectRuntime.CullOffScreenEntry,
+                EffectCullInterval = EffectRuntime.CullIntervalEntry,
+                ShowEffectStatus = EffectRuntime.ShowStatusEntry,
+                ShowShaderStatus = EffectRuntime.ShowShaderStatusEntry,
+                LogEffectStatus = EffectRuntime.LogStatusEntry,
             });
 
             var harmony = new Harmony(Info.Metadata.GUID);
             harmony.PatchAll(typeof(RORO).Assembly);
+            EffectPools.Install(harmony);
 
             gameObject.AddComponent<LoadingProgressView>();
+            gameObject.AddComponent<EffectRuntime>();
         }
     }
 }
