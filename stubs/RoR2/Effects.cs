@@ -52,19 +52,18 @@ namespace RoR2
         public static bool UsePools = true;
         public static bool DisableAllEffectSpawning;
 
-        // The four locals come first, so the data copy is local 3 (ldloc.3) in every build; each
-        // copy gets its own clone of it, stored into EffectComponent.effectData.
+        // The data copy is the fourth local (ldloc.3) in every build, since the three before it
+        // are read on both paths; each copy gets its own clone of it in EffectComponent.effectData.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SpawnEffect(EffectIndex effectIndex, EffectData effectData, bool transmit)
         {
             EffectDef effectDef = EffectCatalog.GetEffectDef(effectIndex);
             GameObject prefab = effectDef?.prefab;
-            EffectManagerHelper helper = null;
-            EffectData data = effectData;
             if (!prefab || DisableAllEffectSpawning) return;
-            if (effectDef.shouldPool && UsePools)
+            EffectManagerHelper helper = effectDef.shouldPool && UsePools ? GetPooledEffect(prefab, effectData.origin, Quaternion.identity) : null;
+            EffectData data = effectData;
+            if (helper)
             {
-                helper = GetPooledEffect(prefab, data.origin, Quaternion.identity);
                 EffectComponent component = helper.gameObject.GetComponent<EffectComponent>();
                 component.effectData = data.Clone();
                 helper.gameObject.SetActive(true);
