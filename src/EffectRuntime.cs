@@ -1615,7 +1615,7 @@ namespace ROR_O
                 return false;
             }
 
-            int needed = target - idleBefore;
+            int needed = target;
             int poolBefore = EffectPools.PoolTotalCount(prefab);
             int checkoutsBefore = EffectPools.CheckoutCount(prefab);
             // True when the prefab was active. It is switched off for the build and switched back
@@ -1624,7 +1624,7 @@ namespace ROR_O
             bool builderCanRestore = false;
             // Every copy is held until the loop ends, so the pool has to produce needed distinct
             // copies instead of handing one back repeatedly. For example, target 4 with 1 idle
-            // gives 3 checkouts.
+            // gives 4 checkouts: the idle copy comes back first, then 3 new ones.
             heldHelpers.Clear();
             long batchStarted = Stopwatch.GetTimestamp();
             try
