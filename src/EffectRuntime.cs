@@ -7,7 +7,6 @@ using System.Runtime.ExceptionServices;
 using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
-using MonoMod.RuntimeDetour;
 using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine;
@@ -1616,7 +1615,7 @@ namespace ROR_O
                 return false;
             }
 
-            int needed = target - idleBefore;
+            int needed = target;
             int poolBefore = EffectPools.PoolTotalCount(prefab);
             int checkoutsBefore = EffectPools.CheckoutCount(prefab);
             // True when the prefab was active. It is switched off for the build and switched back
@@ -1625,7 +1624,7 @@ namespace ROR_O
             bool builderCanRestore = false;
             // Every copy is held until the loop ends, so the pool has to produce needed distinct
             // copies instead of handing one back repeatedly. For example, target 4 with 1 idle
-            // gives 3 checkouts.
+            // gives 4 checkouts: the idle copy comes back first, then 3 new ones.
             heldHelpers.Clear();
             long batchStarted = Stopwatch.GetTimestamp();
             try

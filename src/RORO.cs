@@ -24,6 +24,7 @@ namespace ROR_O
             GlobalLogger = Logger;
 
             WarmPaceSettings.Bind(Config);
+            EffectRuntime.Bind(Config);
             SteamP2PSettings.Bind(Config);
 
             ParallelSnapshotGather.Register(this);
@@ -34,14 +35,31 @@ namespace ROR_O
             RiskOfOptionsIntegration.Hold(new RiskOfOptionsCatalog
             {
                 WarmupPace = WarmPaceSettings.Entry,
+                EffectsProfile = EffectRuntime.Profile,
+                EnableEffectWarmup = EffectRuntime.WarmEffects,
+                KeepEffectPools = EffectRuntime.KeepPoolsEntry,
+                KeepEffectCopiesActive = EffectRuntime.KeepCopiesActiveEntry,
+                ActiveParkLimit = EffectRuntime.ActiveParkLimitEntry,
+                WarmFullPeak = EffectRuntime.WarmFullPeakEntry,
+                WarmShaders = EffectRuntime.WarmShadersEntry,
+                WarmPeakCopies = EffectRuntime.WarmPeakCopiesEntry,
+                CullSecondaryEffects = EffectRuntime.CullSecondary,
+                EffectCullDistance = EffectRuntime.CullDistanceEntry,
+                CullEffectsOffScreen = EffectRuntime.CullOffScreenEntry,
+                EffectCullInterval = EffectRuntime.CullIntervalEntry,
+                ShowEffectStatus = EffectRuntime.ShowStatusEntry,
+                ShowShaderStatus = EffectRuntime.ShowShaderStatusEntry,
+                LogEffectStatus = EffectRuntime.LogStatusEntry,
                 EnableNetworkDebug = SteamP2PSettings.DebugOverlayEntry,
             });
 
             var harmony = new Harmony(Info.Metadata.GUID);
             harmony.PatchAll(typeof(RORO).Assembly);
+            EffectPools.Install(harmony);
             OptimizeSphereSearch.Install(harmony);
 
             gameObject.AddComponent<LoadingProgressView>();
+            gameObject.AddComponent<EffectRuntime>();
             gameObject.AddComponent<NetworkDebugDriver>();
 
             RiskOfOptionsIntegration.Publish();

@@ -1,5 +1,5 @@
 // Stand-in for the parts of Unity that the profiler (Hitch Watch, dump notice) reads: profiler
-// recorders, frame timings, camera render callbacks, ScriptableObject and keyboard input. Nothing
+// recorders, frame timings, camera render callbacks and keyboard input. Nothing
 // is measured or rendered: no recorder can be fed, the GPU time is what the host sets, and the
 // cameras' callbacks are raised when the frame is rendered.
 using System.Collections.Generic;
@@ -78,7 +78,6 @@ namespace UnityEngine
         }
     }
 
-    public partial class ScriptableObject : Object { }
 
     public enum KeyCode { None, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
 

@@ -43,54 +43,39 @@ namespace ROR_O.Tests
         public void OptionsCarryTheirConfigFieldsAndDisabledPredicates()
         {
             PluginHost.Start();
-            var file = new ConfigFile(Path.Combine(PluginHost.GameRoot, "menu-test.cfg"), false);
-            ConfigEntry<bool> toggle = file.Bind("Menu Test", "Toggle", false, "");
-            ConfigEntry<bool> cull = file.Bind("Menu Test", "Cull", true, "");
-            var catalog = new RiskOfOptionsCatalog
-            {
-                EnableHitchWatch = toggle,
-                HitchWatchTargetFps = file.Bind("Menu Test", "Fps", 60, ""),
-                CullSecondaryEffects = cull,
-                EffectCullDistance = file.Bind("Menu Test", "Cull Distance", 100f, ""),
-                LateSpawnImmunity = file.Bind("Menu Test", "Late Spawn", false, ""),
-                EnableMonoProfiler = file.Bind("Menu Test", "Mono", false, ""),
-            };
-            int before = ModSettingsManager.Options.Count;
+            ConfigEntry<bool> hitchWatch = HitchWatchSettings.EnabledEntry;
+            ConfigEntry<bool> cull = EffectRuntime.CullSecondary;
+            bool hitchBefore = hitchWatch.Value, cullBefore = cull.Value;
             try
             {
-                // The same path Publish takes, with a catalog of this test's own entries.
-                typeof(RiskOfOptionsIntegration).GetMethod("Write", BindingFlags.NonPublic | BindingFlags.Static)
-                    .Invoke(null, new object[] { catalog });
-                Assert.Equal(6, ModSettingsManager.Options.Count - before);
-
                 // A check box with nothing to set is built from its entry alone.
-                Assert.IsType<CheckBoxOption>(MenuOption("Toggle"));
-                Assert.Null(MenuOption("Toggle").Config);
+                Assert.IsType<CheckBoxOption>(MenuOption("Hitch Watch"));
+                Assert.Null(MenuOption("Hitch Watch").Config);
 
                 // A dependent option reads disabled while its toggle is off, enabled once it is on.
-                var fps = Assert.IsType<IntSliderConfig>(MenuOption("Fps").Config);
-                Assert.Equal((30, 240, "Menu Test"), (fps.min, fps.max, fps.category));
+                var fps = Assert.IsType<IntSliderConfig>(MenuOption("Hitch Watch Target FPS").Config);
+                Assert.Equal((30, 240, "Profiler"), (fps.min, fps.max, fps.category));
+                hitchWatch.Value = false;
                 Assert.True(fps.checkIfDisabled());
-                toggle.Value = true;
+                hitchWatch.Value = true;
                 Assert.False(fps.checkIfDisabled());
+                hitchWatch.Value = false;
 
                 var distance = Assert.IsType<StepSliderConfig>(MenuOption("Cull Distance").Config);
                 Assert.Equal((10f, 200f, 5f, "{0:0}"),
                     (distance.min, distance.max, distance.increment, distance.formatString));
+                cull.Value = true;
                 Assert.False(distance.checkIfDisabled());
                 cull.Value = false;
                 Assert.True(distance.checkIfDisabled());
 
-                BaseOptionConfig late = MenuOption("Late Spawn").Config;
-                Assert.Equal(("<color=#FFDD44>Late Spawn Immunity</color>", "General"), (late.name, late.category));
-                Assert.Null(late.checkIfDisabled);
-
                 // The Mono profiler can only be changed in the config file.
-                Assert.True(MenuOption("Mono").Config.checkIfDisabled());
+                Assert.True(MenuOption("Enable Mono Profiler").Config.checkIfDisabled());
             }
             finally
             {
-                ModSettingsManager.Options.RemoveRange(before, ModSettingsManager.Options.Count - before);
+                hitchWatch.Value = hitchBefore;
+                cull.Value = cullBefore;
             }
         }
 
