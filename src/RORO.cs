@@ -24,6 +24,7 @@ namespace ROR_O
 
             WarmPaceSettings.Bind(Config);
             EffectRuntime.Bind(Config);
+            SpawnPrewarm.Bind(Config);
 
             // One catalog for the entries that no Register call holds itself.
             RiskOfOptionsIntegration.Hold(new RiskOfOptionsCatalog
@@ -44,6 +45,13 @@ namespace ROR_O
                 ShowEffectStatus = EffectRuntime.ShowStatusEntry,
                 ShowShaderStatus = EffectRuntime.ShowShaderStatusEntry,
                 LogEffectStatus = EffectRuntime.LogStatusEntry,
+                SpawnsProfile = SpawnPrewarm.Profile,
+                EnableSpawnPrewarm = SpawnPrewarm.EnableEntry,
+                WarmStageBosses = SpawnPrewarm.WarmBossesEntry,
+                SkipLongSpawnFrames = SpawnPrewarm.SkipLongFramesEntry,
+                ShowMobStatus = SpawnPrewarm.ShowStatusEntry,
+                LogMobStatus = SpawnPrewarm.LogStatusEntry,
+                LateSpawnImmunity = SpawnPrewarm.LateSpawnImmunityEntry,
             });
 
             var harmony = new Harmony(Info.Metadata.GUID);
@@ -52,6 +60,7 @@ namespace ROR_O
 
             gameObject.AddComponent<LoadingProgressView>();
             gameObject.AddComponent<EffectRuntime>();
+            gameObject.AddComponent<SpawnPrewarm>();
         }
     }
 }

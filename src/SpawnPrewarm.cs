@@ -65,7 +65,7 @@ namespace ROR_O
         // How long a respawned remote player cannot be hurt.
         private const float LateSpawnImmunitySeconds = 5f;
 
-        internal static ConfigEntry<global::SettingsProfiles.Profile> Profile { get; private set; }
+        internal static ConfigEntry<global::ROR_O.SettingsProfiles.Profile> Profile { get; private set; }
         internal static ConfigEntry<bool> EnableEntry { get { return enable; } }
         internal static ConfigEntry<bool> WarmBossesEntry { get { return warmBosses; } }
         internal static ConfigEntry<bool> SkipLongFramesEntry { get { return skipLongFrames; } }
