@@ -21,7 +21,7 @@ namespace UnityEngine.SceneManagement
 
     public static partial class SceneManager
     {
-        static Scene active;
+        static Scene active = new Scene { name = "" };
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
