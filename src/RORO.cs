@@ -25,6 +25,7 @@ namespace ROR_O
 
             WarmPaceSettings.Bind(Config);
             EffectRuntime.Bind(Config);
+            SpawnPrewarm.Bind(Config);
             SteamP2PSettings.Bind(Config);
 
             ParallelSnapshotGather.Register(this);
@@ -50,6 +51,13 @@ namespace ROR_O
                 ShowEffectStatus = EffectRuntime.ShowStatusEntry,
                 ShowShaderStatus = EffectRuntime.ShowShaderStatusEntry,
                 LogEffectStatus = EffectRuntime.LogStatusEntry,
+                SpawnsProfile = SpawnPrewarm.Profile,
+                EnableSpawnPrewarm = SpawnPrewarm.EnableEntry,
+                WarmStageBosses = SpawnPrewarm.WarmBossesEntry,
+                SkipLongSpawnFrames = SpawnPrewarm.SkipLongFramesEntry,
+                ShowMobStatus = SpawnPrewarm.ShowStatusEntry,
+                LogMobStatus = SpawnPrewarm.LogStatusEntry,
+                LateSpawnImmunity = SpawnPrewarm.LateSpawnImmunityEntry,
                 EnableNetworkDebug = SteamP2PSettings.DebugOverlayEntry,
             });
 
@@ -60,6 +68,7 @@ namespace ROR_O
 
             gameObject.AddComponent<LoadingProgressView>();
             gameObject.AddComponent<EffectRuntime>();
+            gameObject.AddComponent<SpawnPrewarm>();
             gameObject.AddComponent<NetworkDebugDriver>();
 
             RiskOfOptionsIntegration.Publish();

@@ -69,6 +69,10 @@ namespace ROR_O.Tests
                 cull.Value = false;
                 Assert.True(distance.checkIfDisabled());
 
+                BaseOptionConfig late = MenuOption("Late Spawn Immunity").Config;
+                Assert.Equal(("<color=#FFDD44>Late Spawn Immunity</color>", "General"), (late.name, late.category));
+                Assert.Null(late.checkIfDisabled);
+
                 // The Mono profiler can only be changed in the config file.
                 Assert.True(MenuOption("Enable Mono Profiler").Config.checkIfDisabled());
             }
