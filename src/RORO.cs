@@ -1,6 +1,7 @@
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
+using ROR_O.patches;
 
 namespace ROR_O
 {
@@ -23,6 +24,9 @@ namespace ROR_O
             GlobalLogger = Logger;
 
             WarmPaceSettings.Bind(Config);
+            OptimizeDynamicBoneLateUpdatePatch.Bind(Config);
+
+            RegisterDynamicBoneJobsPatch.Register(this);
 
             // One catalog for the entries that no Register call holds itself.
             RiskOfOptionsIntegration.Hold(new RiskOfOptionsCatalog

@@ -68,7 +68,7 @@ internal static class RegisterDynamicBoneJobsPatch
 	{
 		ConfigEntry<bool> entry = plugin.Config.Bind("Dynamic Bones", "Multithreaded Simulation", true, OptionCopy.BoneJobs);
 		DynamicBoneJobs.Bind(entry);
-		SettingsProfiles.AddLate("Dynamic Bones", entry, on: true, preferred: true, optimization: true);
+		SettingsProfiles.AddLate("Dynamic Bones", entry, lossless: true, performance: true, potato: true);
 		RiskOfOptionsIntegration.Hold(new RiskOfOptionsCatalog
 		{
 			EnableDynamicBoneJobs = entry
