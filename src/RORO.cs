@@ -27,7 +27,9 @@ namespace ROR_O
             EffectRuntime.Bind(Config);
             SpawnPrewarm.Bind(Config);
             SteamP2PSettings.Bind(Config);
+            OptimizeDynamicBoneLateUpdatePatch.Bind(Config);
 
+            RegisterDynamicBoneJobsPatch.Register(this);
             ParallelSnapshotGather.Register(this);
             ReuseSmoothTrailMeshPatch.Register(this);
             HitchWatchStartup.Register(this);

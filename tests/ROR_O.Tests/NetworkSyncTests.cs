@@ -90,7 +90,8 @@ namespace ROR_O.Tests
         {
             using var scene = new Scene();
             ProjectileNetworkTransform moved = scene.Projectile(Vector3.zero, 0f), still = scene.Projectile(Vector3.one, 0f);
-            PluginHost.Frames(1);
+            // One fixed step's worth, so the frame runs a fixed step whatever earlier tests left.
+            PluginHost.Frames(1, Time.fixedDeltaTime);
             // The first send: both take their pose. Then the host sends and stamps them.
             Assert.Equal(Vector3.one, still.serverPosition);
             foreach (ProjectileNetworkTransform p in new[] { moved, still })

@@ -85,7 +85,8 @@ namespace ROR_O.Tests
             }
 
             string held = Assert.Single(rows, r => r["kind"] == "stall")["detail"];
-            Assert.Matches(@"^(n\.[a-z]+:\d+;?)*\|?EquipmentSlot\.FireTeamWarCry:\d+/1\.00;NodeGraphNavigation\.UpdateAgent:\d+/2\.00;OrbEffectSingleton\.Update:\d+/1\.00$", held);
+            // Objects other tests left in the scene may add probes of their own.
+            Assert.Matches(@"\|(.*;)?EquipmentSlot\.FireTeamWarCry:\d+/1\.00;(.*;)?NodeGraphNavigation\.UpdateAgent:\d+/2\.00;(.*;)?OrbEffectSingleton\.Update:\d+/1\.00(;|$)", held);
             // The summary spreads its window over its frames: one orb update in each.
             string window = Assert.Single(rows, r => r["kind"] == "summary")["detail"];
             Assert.Matches(@"EquipmentSlot\.FireTeamWarCry:\d+/0\.0\d;.*OrbEffectSingleton\.Update:\d+/1\.00$", window);
@@ -230,8 +231,8 @@ namespace ROR_O.Tests
         /// </summary>
         private static List<Dictionary<string, string>> Record(Action play)
         {
-            ConfigEntry<bool> on = HitchWatchSettings.EnabledEntry;
             PluginHost.Start();
+            ConfigEntry<bool> on = HitchWatchSettings.EnabledEntry;
             int stops = Count("Hitch watch stopped.");
             try
             {
