@@ -592,5 +592,9 @@ namespace ROR_O
             pixel.Apply(false, true);
             return pixel;
         }
+
+        // Player-loop markers, used only as the type of the two systems Install adds.
+        private struct FrameTimeFrameBegin { }
+        private struct FrameTimePresentEnd { }
     }
 }

@@ -26,6 +26,7 @@ namespace ROR_O
             WarmPaceSettings.Bind(Config);
             EffectRuntime.Bind(Config);
             SpawnPrewarm.Bind(Config);
+            FrameTimeGraph.Bind(Config);
             SteamP2PSettings.Bind(Config);
             OptimizeDynamicBoneLateUpdatePatch.Bind(Config);
 
@@ -52,6 +53,7 @@ namespace ROR_O
                 EffectCullInterval = EffectRuntime.CullIntervalEntry,
                 ShowEffectStatus = EffectRuntime.ShowStatusEntry,
                 ShowShaderStatus = EffectRuntime.ShowShaderStatusEntry,
+                ShowFrameGraph = FrameTimeGraph.ShowEntry,
                 LogEffectStatus = EffectRuntime.LogStatusEntry,
                 SpawnsProfile = SpawnPrewarm.Profile,
                 EnableSpawnPrewarm = SpawnPrewarm.EnableEntry,
@@ -71,6 +73,7 @@ namespace ROR_O
             gameObject.AddComponent<LoadingProgressView>();
             gameObject.AddComponent<EffectRuntime>();
             gameObject.AddComponent<SpawnPrewarm>();
+            gameObject.AddComponent<FrameTimeGraph>();
             gameObject.AddComponent<NetworkDebugDriver>();
 
             RiskOfOptionsIntegration.Publish();

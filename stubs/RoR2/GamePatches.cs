@@ -156,6 +156,13 @@ namespace RoR2
         public Mesh mesh;
         public bool fadeVertexAlpha;
 
+        // The trail rebuilds its mesh every frame (a profiler probe times this).
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void LateUpdate()
+        {
+            if (mesh != null && pointsQueue.Count >= 2) GenerateMesh();
+        }
+
         // Two vertices a point, two triangles a segment; only the first vertex of a point is
         // coloured, and with fading its alpha falls from 1 at the newest point to 0 at the oldest.
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -104,5 +104,13 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
+        public static Resolution currentResolution { get; set; } = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+    }
+
+    public partial struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public int refreshRate { get; set; }
     }
 }

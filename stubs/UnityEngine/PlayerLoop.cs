@@ -107,7 +107,8 @@ namespace UnityEngine
         internal static readonly Dictionary<Type, Action> Native = new Dictionary<Type, Action>
         {
             [typeof(FixedUpdate.ScriptRunBehaviourFixedUpdate)] = () => SendAll("FixedUpdate"),
-            [typeof(Update.ScriptRunBehaviourUpdate)] = () => { RunStarts(); SendAll("Update"); },
+            // The frame's time passes while its scripts run, so nothing waits between frames.
+            [typeof(Update.ScriptRunBehaviourUpdate)] = () => { Time.realtimeSinceStartupAsDouble += Time.unscaledDeltaTime; RunStarts(); SendAll("Update"); },
             [typeof(PreLateUpdate.ScriptRunBehaviourLateUpdate)] = () => SendAll("LateUpdate"),
             [typeof(PostLateUpdate.FinishFrameRendering)] = () => { Camera.RaiseRenderCallbacks(); GUI.RunPass(SendAll); },
         };
@@ -136,7 +137,6 @@ namespace UnityEngine
             Time.deltaTime = Math.Min(dt, Time.maximumDeltaTime) * Time.timeScale;
             Time.unscaledTime += dt;
             Time.time += Time.deltaTime;
-            Time.realtimeSinceStartupAsDouble += dt;
             RunStarts();
             if (root.subSystemList != null)
                 foreach (PlayerLoopSystem stage in root.subSystemList)

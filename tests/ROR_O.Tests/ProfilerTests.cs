@@ -95,6 +95,35 @@ namespace ROR_O.Tests
         }
 
         [Fact]
+        public void FrameGraphDrawsHeaderAndBarsOnlyWhileShown()
+        {
+            PluginHost.Start();
+            ConfigEntry<bool> show = FrameTimeGraph.ShowEntry;
+            try
+            {
+                show.Value = true;
+                PluginHost.Frames(20);
+                PluginHost.Frames(1, 0.05f);
+                // The latest frame took 50 ms: 20 fps, and its bar is drawn beside the others.
+                GUIDrawn header = Assert.Single(GUI.Drawn, d => d.Text.Contains(" fps   "));
+                Assert.StartsWith("20 fps   50.0 ms   avg ", header.Text);
+                Assert.EndsWith("1% 50.0", header.Text);
+                Assert.Contains(GUI.Drawn, d => d.Text == "60 Hz");
+                // The marks go into the loop on the first shown frame and take effect on the next,
+                // whose end starts the first sample: 21 frames give 19 bars.
+                Assert.Equal(19, GUI.Drawn.Count(d => d.Kind == "Texture" && d.Position.width == 3f));
+
+                show.Value = false;
+                PluginHost.Frames(1);
+                Assert.DoesNotContain(GUI.Drawn, d => d.Text.Contains(" fps   ") || d.Text == "60 Hz");
+            }
+            finally
+            {
+                show.Value = false;
+            }
+        }
+
+        [Fact]
         public void HitchRowsFollowThePercentileRulesOnlyPastWarmup()
         {
             try
