@@ -11,6 +11,9 @@ int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
 string gameRoot = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "roro-game-" + Environment.ProcessId);
 Directory.CreateDirectory(gameRoot);
 
+// The engine loads the game's own assemblies before BepInEx starts the plug-ins.
+Assembly.Load("RoR2");
+Assembly.Load("AsyncManagement");
 Chainloader.Start(gameRoot, Assembly.Load("ROR_O"), Assembly.Load("RiskOfOptions"));
 for (int i = 0; i < frames; i++) PlayerLoop.RunFrame(1f / 60f);
 

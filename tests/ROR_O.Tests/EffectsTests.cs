@@ -23,7 +23,6 @@ namespace ROR_O.Tests
         static EffectsTests()
         {
             PluginHost.Start();
-            Assembly.Load("AsyncManagement"); // the game has its loader assembly loaded
             assets.SetActive(false);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using UnityEngine.LowLevel;
 using Xunit;
@@ -24,6 +25,9 @@ namespace ROR_O.Tests
                 "[Spawns]\nMasters Per Frame = 4\n");
             // A profiler dump from an earlier session: the dump notice must not announce it.
             File.WriteAllText(Path.Combine(folder, "MonoProfilerOutput_before.csv"), "old");
+            // The game's own assemblies are loaded before any plug-in, as the engine does.
+            Assembly.Load("RoR2");
+            Assembly.Load("AsyncManagement");
             Chainloader.Start(folder, typeof(RORO).Assembly, typeof(RiskOfOptions.ModSettingsManager).Assembly);
             return folder;
         });

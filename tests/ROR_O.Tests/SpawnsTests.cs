@@ -33,8 +33,6 @@ namespace ROR_O.Tests
         static ItemDisplayRuleSet Elites(string address)
         {
             Addressables.Assets[address] = new GameObject(address);
-            // The game has its asset loader (AsyncManagement) loaded; the pins go through it.
-            _ = typeof(RoR2.ContentManagement.AssetAsyncReferenceManager<GameObject>).Assembly;
             var equipment = new EquipmentDef { equipmentIndex = 0 };
             EliteCatalog.SetEliteDefs(new[] { new EliteDef { eliteEquipmentDef = equipment } });
             var follower = new AssetReferenceT<GameObject>(address);
