@@ -8,7 +8,6 @@ namespace UnityEngine
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public partial class Event
     {
@@ -27,14 +26,13 @@ namespace UnityEngine
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
-            fontSize = other.fontSize; alignment = other.alignment; richText = other.richText; wordWrap = other.wordWrap; fontStyle = other.fontStyle;
+            fontSize = other.fontSize; alignment = other.alignment; richText = other.richText; wordWrap = other.wordWrap;
             normal.textColor = other.normal.textColor; normal.background = other.normal.background;
         }
         public int fontSize { get; set; }
         public TextAnchor alignment { get; set; }
         public bool richText { get; set; } = true;
         public bool wordWrap { get; set; }
-        public FontStyle fontStyle { get; set; }
         public GUIStyleState normal { get; } = new GUIStyleState();
     }
 
@@ -60,7 +58,6 @@ namespace UnityEngine
         public static GUISkin skin { get; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
         /// <summary>What the last OnGUI pass drew, in order (the host's part).</summary>

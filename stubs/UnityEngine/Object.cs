@@ -37,9 +37,7 @@ namespace UnityEngine
 
         // Destroy is carried out at the end of the frame, as Unity does.
         public static void Destroy(Object obj) { if (Alive(obj)) PlayerLoopHost.pendingDestroy.Add(obj); }
-        public static void Destroy(Object obj, float t) => Destroy(obj);
         public static void DestroyImmediate(Object obj) { if (Alive(obj)) obj.DestroyNow(); }
-        public static void DontDestroyOnLoad(Object target) { }
 
         internal virtual void DestroyNow() { destroyed = true; }
 
@@ -52,7 +50,6 @@ namespace UnityEngine
             if (t != null) { t.position = position; t.rotation = rotation; }
             return copy;
         }
-        public static Object Instantiate(Object original) => InstantiateCore(original, null);
 
         static Object InstantiateCore(Object original, Transform parent)
         {
@@ -76,7 +73,6 @@ namespace UnityEngine
             return found.ToArray();
         }
         public static T[] FindObjectsOfType<T>() where T : Object => Array.ConvertAll(FindObjectsOfType(typeof(T)), o => (T)o);
-        public static T FindObjectOfType<T>() where T : Object { var all = FindObjectsOfType<T>(); return all.Length > 0 ? all[0] : null; }
     }
 
     public partial class GameObject : Object
@@ -140,18 +136,12 @@ namespace UnityEngine
             return null;
         }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && (!(component is Object o) || o); }
-        public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
         public void GetComponents<T>(List<T> results)
         {
             results.Clear();
             foreach (Component c in components) if (!c.destroyed && c is T t) results.Add(t);
         }
         public T GetComponentInChildren<T>(bool includeInactive = false) { var all = GetComponentsInChildren<T>(includeInactive); return all.Length > 0 ? all[0] : default; }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            foreach (Component c in GetComponentsInChildren<Component>(includeInactive)) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var list = new List<T>(); GetComponentsInChildren(includeInactive, list); return list.ToArray(); }
         public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
@@ -175,8 +165,6 @@ namespace UnityEngine
             return default;
         }
 
-        public static GameObject Find(string name) => all.Find(g => !g.destroyed && g.name == name && g.activeInHierarchy);
-
         internal override void DestroyNow()
         {
             if (destroyed) return;
@@ -194,7 +182,7 @@ namespace UnityEngine
         {
             var copy = new GameObject(name + "(Clone)") { layer = layer, tag = tag };
             copy.activeSelfValue = false;
-            CopyInto(copy, true);
+            CopyInto(copy);
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
@@ -205,7 +193,7 @@ namespace UnityEngine
 
         // Components are copied field by field; references to objects inside the copied
         // hierarchy are pointed at their copies, as Unity's Instantiate does.
-        void CopyInto(GameObject copy, bool root)
+        void CopyInto(GameObject copy)
         {
             var map = new Dictionary<Object, Object>(new IdentityComparer());
             CloneTree(this, copy, map);
@@ -267,7 +255,6 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -341,7 +328,6 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
     }
 
     internal sealed class IdentityComparer : IEqualityComparer<Object>

@@ -151,7 +151,6 @@ namespace UnityEngine
         {
             float frameDelta = Time.deltaTime;
             fixedAccumulator += frameDelta;
-            Time.inFixedTimeStep = true;
             while (fixedAccumulator >= Time.fixedDeltaTime - 1e-6f)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
@@ -159,7 +158,6 @@ namespace UnityEngine
                 Time.deltaTime = Time.fixedDeltaTime;
                 Run(stage);
             }
-            Time.inFixedTimeStep = false;
             Time.deltaTime = frameDelta;
         }
 

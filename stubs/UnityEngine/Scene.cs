@@ -1,5 +1,5 @@
 // Stand-in for Unity's scene manager: scenes are names; the host loads and unloads them, and the
-// sceneLoaded / sceneUnloaded / activeSceneChanged events are raised.
+// sceneLoaded / sceneUnloaded events are raised.
 using UnityEngine.Events;
 
 namespace UnityEngine.Events
@@ -16,7 +16,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public bool IsValid() => !string.IsNullOrEmpty(name);
-        public bool isLoaded => IsValid();
     }
 
     public static partial class SceneManager
@@ -24,7 +23,6 @@ namespace UnityEngine.SceneManagement
         static Scene active = new Scene { name = "" };
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
         public static Scene GetActiveScene() => active;
 
         /// <summary>The host's part: ends the current scene and makes <paramref name="sceneName"/> the active one.</summary>
@@ -34,7 +32,6 @@ namespace UnityEngine.SceneManagement
             if (old.IsValid()) sceneUnloaded?.Invoke(old);
             active = new Scene { name = sceneName };
             sceneLoaded?.Invoke(active, LoadSceneMode.Single);
-            activeSceneChanged?.Invoke(old, active);
         }
     }
 }

@@ -21,7 +21,6 @@ namespace UnityEngine
         public bool isReadable { get; private set; } = true;
         public TextureFormat format { get; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             format = textureFormat;
@@ -41,8 +40,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
     }
@@ -66,7 +63,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
     }
 }

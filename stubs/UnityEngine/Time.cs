@@ -15,7 +15,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
-        public static bool inFixedTimeStep { get; internal set; }
         public static double realtimeSinceStartupAsDouble { get; internal set; }
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
     }
@@ -24,9 +23,6 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static void Log(object message) => Send(message?.ToString(), LogType.Log);
-        public static void LogWarning(object message) => Send(message?.ToString(), LogType.Warning);
-        public static void LogError(object message) => Send(message?.ToString(), LogType.Error);
         public static void LogException(Exception exception) => Send(exception.ToString(), LogType.Exception);
         static void Send(string text, LogType type) => Application.Raise(text ?? "Null", "", type);
     }
@@ -42,7 +38,5 @@ namespace UnityEngine
             if (logMessageReceived != null) logMessageReceived(text, stack, type);
             else Console.WriteLine("[Unity " + type + "] " + text);
         }
-        // The host's part: ends the game, as closing it would.
-        public static void Quit() => quitting?.Invoke();
     }
 }

@@ -67,16 +67,7 @@ namespace UnityEngine
             Vector3 p = Quaternion.Inverse(rotation) * (point - position);
             return new Vector3(s.x != 0 ? p.x / s.x : 0, s.y != 0 ? p.y / s.y : 0, s.z != 0 ? p.z / s.z : 0);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public Transform Find(string n)
-        {
-            foreach (Transform child in children) if (child.gameObject.name == n) return child;
-            return null;
-        }
     }
 }
