@@ -31,7 +31,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -40,7 +39,7 @@ namespace BepInEx
         {
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                 ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Metadata = metadata, Instance = this };
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
         }
