@@ -70,7 +70,6 @@ namespace RiskOfOptions.Options
 
     public partial class ChoiceOption : BaseOption
     {
-        public ChoiceOption(ConfigEntryBase configEntry) : base(configEntry, null) { }
         public ChoiceOption(ConfigEntryBase configEntry, ChoiceConfig config) : base(configEntry, config) { }
     }
 
@@ -82,13 +81,11 @@ namespace RiskOfOptions.Options
 
     public partial class IntSliderOption : BaseOption
     {
-        public IntSliderOption(ConfigEntry<int> configEntry) : base(configEntry, null) { }
         public IntSliderOption(ConfigEntry<int> configEntry, IntSliderConfig config) : base(configEntry, config) { }
     }
 
     public partial class StepSliderOption : BaseOption
     {
-        public StepSliderOption(ConfigEntry<float> configEntry) : base(configEntry, null) { }
         public StepSliderOption(ConfigEntry<float> configEntry, StepSliderConfig config) : base(configEntry, config) { }
     }
 }
