@@ -5,9 +5,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    [Flags] public enum DepthTextureMode { Depth = 1 }
+    public enum RenderingPath { UsePlayerSettings = -1, Forward = 1, DeferredShading = 3 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
 
     public partial class Camera : Behaviour
@@ -75,7 +75,6 @@ namespace UnityEngine
         public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (ParticleSystem s in Targets(withChildren)) s.isPlaying = true; }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem s in Targets(withChildren))

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum IndexFormat { UInt32 }
 }
 
 namespace UnityEngine

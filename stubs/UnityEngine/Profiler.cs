@@ -22,7 +22,7 @@ namespace Unity.Profiling
     }
 
     [System.Flags]
-    public enum ProfilerRecorderOptions { None = 0, CollectOnlyOnCurrentThread = 1, WrapAroundWhenCapacityReached = 2, SumAllFrames = 4 }
+    public enum ProfilerRecorderOptions { CollectOnlyOnCurrentThread = 1, WrapAroundWhenCapacityReached = 2, SumAllFrames = 4 }
 
     public enum ProfilerMarkerDataUnit : byte { Undefined, TimeNanoseconds, Bytes, Count }
 
@@ -79,7 +79,7 @@ namespace UnityEngine
     }
 
 
-    public enum KeyCode { None, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
+    public enum KeyCode { None, F10 }
 
     public static partial class Input
     {
