@@ -19,5 +19,5 @@ namespace RoR2
     public static partial class PlatformSystems { }
     public static partial class EffectManager { }
     public partial class EffectData { }
-    public enum EffectIndex { Invalid = -1 }
+    public enum EffectIndex { }
 }

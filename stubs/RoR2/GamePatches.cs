@@ -99,7 +99,7 @@ namespace RoR2
         }
     }
 
-    public enum ItemIndex { None = -1 }
+    public enum ItemIndex { }
 
     public partial class ItemDef : ScriptableObject
     {

@@ -170,7 +170,7 @@ namespace RoR2
     }
 
     public enum EquipmentIndex { None = -1 }
-    public enum EliteIndex { None = -1 }
+    public enum EliteIndex { }
 
     public partial class EquipmentDef : ScriptableObject
     {
