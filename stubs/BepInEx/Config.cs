@@ -102,7 +102,7 @@ namespace BepInEx.Configuration
                 if (Equals(this.value, value)) return;
                 this.value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.Save();
             }
         }
 
@@ -125,8 +125,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -201,17 +199,5 @@ namespace BepInEx.Configuration
                 File.WriteAllText(ConfigFilePath, text.ToString());
             }
         }
-
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
-        }
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
     }
 }
