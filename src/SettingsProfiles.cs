@@ -44,6 +44,8 @@ namespace ROR_O
         {
             public string Section = "";
             public bool Existed;
+            // Set when the profile was detected from the entries rather than read as a saved preset.
+            public bool Detected;
             public ConfigEntry<Profile> ProfileEntry;
             public readonly List<Option> Options = new List<Option>();
         }
@@ -126,8 +128,10 @@ namespace ROR_O
                 if (group.ProfileEntry.Value != now) AssignProfile(group, now);
             });
 
-            // In a Custom group the new option keeps its own value. Otherwise it takes the active
-            // preset's value.
+            // Where the profile was detected, the new option keeps its own value and the profile is
+            // detected again with it. In a Custom group it keeps its value too. Otherwise it takes
+            // the active preset's value.
+            if (group.Detected) { AssignProfile(group, Detect(group)); return; }
             if (group.ProfileEntry.Value == Profile.Custom) return;
             suppress++;
             try { Assign(option.Entry, option.For(group.ProfileEntry.Value)); }
@@ -179,6 +183,7 @@ namespace ROR_O
             // otherwise read as Custom. A saved preset is applied.
             if (!group.Existed || group.ProfileEntry.Value == Profile.Custom)
             {
+                group.Detected = true;
                 AssignProfile(group, Detect(group));
                 return;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using ROR_O.patches;
@@ -299,6 +300,33 @@ namespace ROR_O.Tests
             {
                 profile.Value = before;
                 jobs.Value = true;
+            }
+        }
+
+        [Fact]
+        public void RestartKeepsADetectedCustomProfileAndASavedPresetWins()
+        {
+            PluginHost.Start();
+            try
+            {
+                // The throttle entries keep their Performance defaults; only the late entry is off.
+                foreach (string profileLine in new[] { "Profile = Custom\n", "", "Profile = Potato\n" })
+                {
+                    string path = Path.Combine(PluginHost.GameRoot, "restart.cfg");
+                    File.WriteAllText(path, "[Dynamic Bones]\n" + profileLine + "Multithreaded Simulation = false\n");
+                    var config = new ConfigFile(path, false);
+                    OptimizeDynamicBoneLateUpdatePatch.Bind(config);
+                    ConfigEntry<bool> jobs = config.Bind(Section, "Multithreaded Simulation", true, "");
+                    SettingsProfiles.AddLate(Section, jobs, lossless: true, performance: true, potato: true);
+                    bool potato = profileLine.Contains("Potato");
+                    Assert.Equal(potato, jobs.Value);
+                    Assert.Equal(potato ? SettingsProfiles.Profile.Potato : SettingsProfiles.Profile.Custom,
+                        config.Bind(Section, "Profile", SettingsProfiles.Profile.Custom, "").Value);
+                }
+            }
+            finally
+            {
+                OptimizeDynamicBoneLateUpdatePatch.Bind(PluginHost.Plugin.Config);
             }
         }
     }
