@@ -990,6 +990,13 @@ namespace ROR_O
             {
                 return false;
             }
+            // Disabling VFXAttributes runs its OnDisable, so the OnEffectDisabled postfix also
+            // fires for every parked copy. It runs first, so the cull gate has restored the lights
+            // before HideLights records them.
+            if (VfxField?.GetValue(helper) is VFXAttributes attributes && attributes.enabled)
+            {
+                attributes.enabled = false;
+            }
             helper.StopAllParticleSystems(true);
             StopOmniSystems(helper);
             // Lifetime components are switched off for the time parked. RestoreParked later sets
@@ -1005,12 +1012,6 @@ namespace ROR_O
                 copy.transform.SetParent(null, true);
             }
             copy.transform.position = Park;
-            // Disabling VFXAttributes runs its OnDisable, so the OnEffectDisabled postfix also
-            // fires for every parked copy.
-            if (VfxField?.GetValue(helper) is VFXAttributes attributes && attributes.enabled)
-            {
-                attributes.enabled = false;
-            }
             return true;
         }
 

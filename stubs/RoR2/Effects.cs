@@ -61,7 +61,7 @@ namespace RoR2
             GameObject prefab = effectDef?.prefab;
             if (!prefab || DisableAllEffectSpawning) return;
             EffectManagerHelper helper = effectDef.shouldPool && UsePools ? GetPooledEffect(prefab, effectData.origin, Quaternion.identity) : null;
-            EffectData data = effectData;
+            EffectData data = effectData.Clone();
             if (helper)
             {
                 EffectComponent component = helper.gameObject.GetComponent<EffectComponent>();

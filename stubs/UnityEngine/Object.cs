@@ -235,6 +235,14 @@ namespace UnityEngine
                     if (field.IsInitOnly) continue;
                     object value = field.GetValue(c);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) field.SetValue(c, mapped);
+                    // An array is the copy's own, with elements inside the hierarchy mapped too.
+                    else if (value is Object[] array)
+                    {
+                        var own = (Object[])array.Clone();
+                        for (int i = 0; i < own.Length; i++)
+                            if (own[i] is Object e && map.TryGetValue(e, out Object element)) own[i] = element;
+                        field.SetValue(c, own);
+                    }
                 }
         }
     }

@@ -219,12 +219,41 @@ namespace ROR_O.Tests
         [Fact]
         public void HotCopiesParkActiveUpToTheLimitAndWakeOnCheckout()
         {
-            using var saved = new Saved(EffectRuntime.WarmEffects, EffectRuntime.KeepCopiesActiveEntry, EffectRuntime.ActiveParkLimitEntry);
+            using var saved = new Saved(EffectRuntime.WarmEffects, EffectRuntime.KeepCopiesActiveEntry, EffectRuntime.ActiveParkLimitEntry,
+                EffectRuntime.CullSecondary, EffectRuntime.CullIntervalEntry, EffectRuntime.CullDistanceEntry);
             EffectRuntime.WarmEffects.Value = true;
             EffectRuntime.KeepCopiesActiveEntry.Value = true;
             EffectRuntime.ActiveParkLimitEntry.Value = 1;
-            Game(9);
+            GameObject lit = Game(9)[1];
+            var attributes = lit.AddComponent<VFXAttributes>();
+            attributes.optionalLights = new[] { lit.GetComponent<Light>() };
             Until(() => Row("Effect prefabs")?.Done == 9);
+
+            // A copy that culling darkened parks unlit and wakes lit; the prefab's light is not the copy's.
+            EffectRuntime.CullSecondary.Value = true;
+            EffectRuntime.CullIntervalEntry.Value = 1;
+            EffectRuntime.CullDistanceEntry.Value = 55f;
+            Run run = StartRun();
+            var camera = new GameObject("camera").AddComponent<Camera>();
+            camera.tag = "MainCamera";
+            try
+            {
+                Spawn(1).ReturnToPool(); // the second spawn makes the prefab hot enough to park
+                EffectManagerHelper culled = Spawn(1, new Vector3(0f, 0f, 100f));
+                PluginHost.Frames(1, 0.01f);
+                Assert.False(culled.GetComponent<Light>().enabled);
+                Assert.True(lit.GetComponent<Light>().enabled);
+                culled.ReturnToPool();
+                Assert.False(culled.GetComponent<Light>().enabled);
+                Assert.Same(culled, Spawn(1, new Vector3(0f, 0f, 10f)));
+                Assert.True(culled.GetComponent<Light>().enabled);
+            }
+            finally
+            {
+                Object.DestroyImmediate(camera.gameObject);
+                Object.DestroyImmediate(run.gameObject);
+            }
+
             EffectManagerHelper first = Spawn(0), second = Spawn(0);
             first.ReturnToPool();
             Assert.True(first.gameObject.activeSelf);
@@ -265,7 +294,8 @@ namespace ROR_O.Tests
             var data = new EffectData();
             EffectManager.SpawnEffect(0, data, true);
             EffectManagerHelper copy = EffectPools.PoolMap()[prefab].InUse[0];
-            Assert.Same(data, copy.GetComponent<EffectComponent>().effectData);
+            // The spawn's own copy is stored, not the caller's data.
+            Assert.NotSame(data, copy.GetComponent<EffectComponent>().effectData);
             Assert.True(EffectManager.GetAndActivatePooledEffect(prefab, Vector3.zero, Quaternion.identity).gameObject.activeSelf);
 
             // A system added below a copy later is not one of its own, and the restart leaves it.
