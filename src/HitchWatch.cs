@@ -278,6 +278,10 @@ internal sealed partial class HitchWatch : MonoBehaviour
         ringWrite = 0;
         ringCount = 0;
         sinceThreshold = 0;
+        // The last recording's thresholds are dropped, so they read as not yet computed.
+        frameMedianUs = frameP95Us = frameP99Us = frameP999Us = int.MaxValue;
+        renderMedianUs = renderP95Us = renderP99Us = renderP999Us = int.MaxValue;
+        cpuMedianUs = cpuP99Us = cpuP999Us = int.MaxValue;
         summary = default;
         logWindow = default;
         haveHitch = false;

@@ -53,6 +53,11 @@ namespace ROR_O.Tests
             PluginHost.Frames(30);
             Assert.Equal(length, new FileInfo(path).Length);
             Assert.DoesNotContain(Systems(PlayerLoop.GetCurrentPlayerLoop()), t => t != null && t.Name.StartsWith("Hitch"));
+
+            // A restart judges by its own thresholds: none yet before its first threshold pass.
+            rows = Record(() => { PluginHost.Frames(30); PluginHost.Frames(1, 0.12f); });
+            stall = Assert.Single(rows, r => r["kind"] == "stall");
+            Assert.Equal(("0.00", "0.00"), (stall["median_ms"], stall["p999_ms"]));
         }
 
         [Fact]
