@@ -813,12 +813,12 @@ namespace ROR_O
             // 20 applies only when poolCapacity cannot be read.
             int capacity = PoolCapacityField != null ? (int)PoolCapacityField.GetValue(__instance) : 20;
             EffectPool owningPool = inReturnObject.OwningPool;
-            // The pool is already at capacity, so the copy is destroyed rather than parked and the
-            // original does not run.
+            // The pool is already at capacity, so the copy leaves the in-use list and is destroyed
+            // rather than parked, and the original does not run.
             if (owningPool != null && owningPool.PoolCount() >= capacity)
             {
                 parkFull++;
-                UnityEngine.Object.Destroy(inReturnObject.gameObject);
+                Discard(inReturnObject);
                 return false;
             }
             // Hiding happens before the push, so the copy never enters the idle stack while still
@@ -829,15 +829,14 @@ namespace ROR_O
                 parkInactive++;
             }
             // PushIdle fails only when the pool's internal lists can't be read. The copy is then
-            // deactivated before the second push.
+            // deactivated and the original return does the pool's bookkeeping.
             if (!PushIdle(__instance, inReturnObject))
             {
                 parkPushFailed++;
                 RORO.GlobalLogger?.LogWarning(
                     $"Active effect pool could not park {inReturnObject.name}; it was deactivated.");
                 inReturnObject.gameObject.SetActive(false);
-                PushIdle(__instance, inReturnObject);
-                return false;
+                return true;
             }
             // Only a copy that is still active and hidden after the push takes a slot. HotSpawns
             // stores the spawn count at this moment for later eviction comparisons.

@@ -924,10 +924,10 @@ internal sealed partial class HitchWatch : MonoBehaviour
 
     private bool TryAttach(Metric metric, ProfilerCategory category, string[] names, bool bytes)
     {
-        // Capacity 1 with SumAllFrames keeps one value per frame. Time recorders count only the
-        // current thread.
+        // Capacity 1 with SumAllSamplesInFrame keeps one value per frame. Time recorders count only
+        // the current thread.
         ProfilerRecorderOptions options =
-            ProfilerRecorderOptions.SumAllFrames | ProfilerRecorderOptions.WrapAroundWhenCapacityReached;
+            ProfilerRecorderOptions.SumAllSamplesInFrame | ProfilerRecorderOptions.WrapAroundWhenCapacityReached;
         if (!bytes)
         {
             options |= ProfilerRecorderOptions.CollectOnlyOnCurrentThread;

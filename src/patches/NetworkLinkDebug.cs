@@ -178,6 +178,8 @@ namespace ROR_O.patches {
             try {
                 SampleLocalLinks();
                 if (NetworkServer.active) {
+                    // A host has no host report; one read while a client would stay stale.
+                    HostReportedLinks.Clear();
                     PublishHostReport();
                 } else {
                     ReadHostReport();

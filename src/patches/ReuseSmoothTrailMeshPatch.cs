@@ -76,14 +76,14 @@ internal static class ReuseSmoothTrailMeshPatch
         var segments = count - 1;
         for (var i = 0; i < segments; i++)
         {
-            // Segment k uses s = 2k for triangles (s, s+1, s+2) and (s+3, s+1, s+2). Segment 0
-            // gives 0,1,2 and 3,1,2.
+            // Segment k uses s = 2k for triangles (s, s+1, s+2) and (s+3, s+2, s+1), both wound
+            // the same way. Segment 0 gives 0,1,2 and 3,2,1.
             buffers.Indices[index] = start;
             buffers.Indices[index + 1] = start + 1;
             buffers.Indices[index + 2] = start + 2;
             buffers.Indices[index + 3] = start + 3;
-            buffers.Indices[index + 4] = start + 1;
-            buffers.Indices[index + 5] = start + 2;
+            buffers.Indices[index + 4] = start + 2;
+            buffers.Indices[index + 5] = start + 1;
             index += 6;
             start += 2;
         }

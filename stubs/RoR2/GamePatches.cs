@@ -194,8 +194,8 @@ namespace RoR2
                 triangles[i * 6 + 1] = s + 1;
                 triangles[i * 6 + 2] = s + 2;
                 triangles[i * 6 + 3] = s + 3;
-                triangles[i * 6 + 4] = s + 1;
-                triangles[i * 6 + 5] = s + 2;
+                triangles[i * 6 + 4] = s + 2;
+                triangles[i * 6 + 5] = s + 1;
             }
             mesh.Clear();
             mesh.vertices = vertices;

@@ -22,7 +22,7 @@ namespace Unity.Profiling
     }
 
     [System.Flags]
-    public enum ProfilerRecorderOptions { CollectOnlyOnCurrentThread = 1, WrapAroundWhenCapacityReached = 2, SumAllFrames = 4 }
+    public enum ProfilerRecorderOptions { CollectOnlyOnCurrentThread = 1, WrapAroundWhenCapacityReached = 2, SumAllSamplesInFrame = 4 }
 
     public enum ProfilerMarkerDataUnit : byte { Undefined, TimeNanoseconds, Bytes, Count }
 

@@ -271,6 +271,16 @@ namespace ROR_O.Tests
             second.ReturnToPool(); // over the limit, and no colder copy to evict
             Assert.True(woken.gameObject.activeSelf);
             Assert.False(second.gameObject.activeSelf);
+
+            // A hot copy returned to a full pool is destroyed and leaves the in-use list.
+            EffectRuntime.ActiveParkLimitEntry.Value = 8;
+            EffectPool pool = woken.OwningPool;
+            typeof(EffectPool).GetField("poolCapacity", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(pool, 0);
+            EffectManagerHelper full = Spawn(0);
+            full.ReturnToPool();
+            Assert.DoesNotContain(full, pool.InUse);
+            PluginHost.Frames(1, 0.01f);
+            Assert.False(full);
         }
 
         [Fact]

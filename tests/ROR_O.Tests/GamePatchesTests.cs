@@ -289,6 +289,12 @@ namespace ROR_O.Tests
                     Assert.Equal(game.triangles, reused.triangles);
                     Assert.Equal(game.colors.Length, reused.colors.Length);
                     for (int i = 0; i < game.colors.Length; i++) Assert.Equal(game.colors[i].a, reused.colors[i].a, 5);
+                    // Both triangles of every segment face one way, so neither is culled as a back face.
+                    for (int t = 0; t < reused.triangles.Length; t += 3)
+                    {
+                        Vector3 a = reused.vertices[reused.triangles[t]];
+                        Assert.True(Vector3.Cross(reused.vertices[reused.triangles[t + 1]] - a, reused.vertices[reused.triangles[t + 2]] - a).z > 0f);
+                    }
                 }
                 Assert.False(PluginHost.Logged("Trail mesh buffers stay on the vanilla rebuild"));
             }
