@@ -828,13 +828,18 @@ namespace ROR_O
             {
                 parkInactive++;
             }
-            // PushIdle fails only when the pool's internal lists can't be read. The copy is then
-            // deactivated and the original return does the pool's bookkeeping.
+            // PushIdle fails only when the pool's internal lists can't be read. The copy then gets
+            // its hidden parts back, as in an eviction, is deactivated, and the original return
+            // does the pool's bookkeeping.
             if (!PushIdle(__instance, inReturnObject))
             {
                 parkPushFailed++;
                 RORO.GlobalLogger?.LogWarning(
                     $"Active effect pool could not park {inReturnObject.name}; it was deactivated.");
+                if (Parked.TryGetValue(inReturnObject, out ParkedCopy hidden) && hidden != null && hidden.Hidden)
+                {
+                    RestoreParked(inReturnObject, hidden);
+                }
                 inReturnObject.gameObject.SetActive(false);
                 return true;
             }
@@ -866,13 +871,18 @@ namespace ROR_O
             int index = -1;
             int coldest = int.MaxValue;
             // Walks backward so that RemoveAt on destroyed entries does not shift the indexes
-            // still to visit. On equal counts, the entry nearest the end is picked.
+            // still to visit. On equal counts, the entry nearest the end is picked. A destroyed
+            // entry (its pool was unloaded) gives its slot back.
             for (int i = activeParkList.Count - 1; i >= 0; i--)
             {
                 EffectManagerHelper helper = activeParkList[i];
                 if (!helper)
                 {
                     activeParkList.RemoveAt(i);
+                    if (activeParked > 0)
+                    {
+                        activeParked--;
+                    }
                     continue;
                 }
                 if (Parked.TryGetValue(helper, out ParkedCopy tracked) && tracked != null && tracked.Counted

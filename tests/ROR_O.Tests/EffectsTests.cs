@@ -272,11 +272,21 @@ namespace ROR_O.Tests
             Assert.True(woken.gameObject.activeSelf);
             Assert.False(second.gameObject.activeSelf);
 
+            // A parked copy destroyed with its unloaded pool gives its slot back.
+            EffectManagerHelper hot = Spawn(2), next = Spawn(2);
+            PluginHost.Frames(1, 46f);
+            EffectManager.UnloadOutdatedPools();
+            PluginHost.Frames(1, 0.01f);
+            Assert.False(woken);
+            hot.ReturnToPool();
+            next.ReturnToPool();
+            Assert.True(next.gameObject.activeSelf);
+
             // A hot copy returned to a full pool is destroyed and leaves the in-use list.
             EffectRuntime.ActiveParkLimitEntry.Value = 8;
-            EffectPool pool = woken.OwningPool;
-            typeof(EffectPool).GetField("poolCapacity", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(pool, 0);
             EffectManagerHelper full = Spawn(0);
+            EffectPool pool = full.OwningPool;
+            typeof(EffectPool).GetField("poolCapacity", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(pool, 0);
             full.ReturnToPool();
             Assert.DoesNotContain(full, pool.InUse);
             PluginHost.Frames(1, 0.01f);
