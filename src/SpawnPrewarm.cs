@@ -572,10 +572,11 @@ namespace ROR_O
                 {
                     networkListed++;
                     var prefab = MasterCatalog.GetMasterPrefab(index);
-                    if (prefab && prefab.TryGetComponent<CharacterMaster>(out var master) && Enqueue(master))
+                    if (prefab && prefab.TryGetComponent<CharacterMaster>(out var master))
                     {
-                        networkQueued++;
-                        // Only masters queued while loading survive the reset on scene load.
+                        if (Enqueue(master)) networkQueued++;
+                        // Only masters asked for while loading survive the reset on scene load,
+                        // including ones this scene already queued or warmed.
                         if (LoadingPhase.IsLoading) incomingMasters.Add(master);
                     }
                 }

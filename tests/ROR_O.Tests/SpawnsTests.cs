@@ -188,6 +188,14 @@ namespace ROR_O.Tests
                 NetworkManager.IsSceneLoadingAsynchronously = false;
                 PluginHost.Frames(4);
                 Assert.All(masters, m => Assert.Equal(1, m.preloadCount));
+
+                // Asked for again while the next stage loads, masters warmed here are warmed there too.
+                NetworkManager.IsSceneLoadingAsynchronously = true;
+                NetworkPreloadManager.HandleMasterPreloadMessage(Indices(2));
+                SceneManager.LoadScene("frozenwall");
+                NetworkManager.IsSceneLoadingAsynchronously = false;
+                PluginHost.Frames(4);
+                Assert.All(masters, m => Assert.Equal(2, m.preloadCount));
             }
             finally
             {
