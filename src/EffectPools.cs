@@ -407,15 +407,15 @@ namespace ROR_O
                     transpiler: new HarmonyMethod(typeof(EffectPools), nameof(PlayParticlesOnce)));
             }
 
-            MethodInfo soundId = AccessTools.Method(typeof(AkEventIdArg), "op_Explicit", new[] { typeof(string) });
-            if (soundId == null)
+            MethodInfo eventIdCast = AccessTools.Method(typeof(AkEventIdArg), "op_Explicit", new[] { typeof(string) });
+            if (eventIdCast == null)
             {
                 RORO.GlobalLogger?.LogWarning(
                     "AkEventIdArg string cast was not found; effect sounds still ask Wwise for the id on every spawn.");
             }
             else
             {
-                harmony.Patch(soundId,
+                harmony.Patch(eventIdCast,
                     prefix: new HarmonyMethod(typeof(EffectPools), nameof(RememberSoundId)));
             }
 
@@ -466,14 +466,14 @@ namespace ROR_O
                     transpiler: new HarmonyMethod(typeof(EffectPools), nameof(SkipSameActiveState)));
             }
 
-            MethodInfo omni = AccessTools.Method(typeof(EffectManagerHelper), "ResetPostActivate");
-            if (omni == null)
+            MethodInfo resetPostActivate = AccessTools.Method(typeof(EffectManagerHelper), "ResetPostActivate");
+            if (resetPostActivate == null)
             {
                 RORO.GlobalLogger?.LogWarning(
                     "EffectManagerHelper.ResetPostActivate was not found; parked OmniEffect systems stay stopped.");
                 return;
             }
-            harmony.Patch(omni,
+            harmony.Patch(resetPostActivate,
                 postfix: new HarmonyMethod(typeof(EffectPools), nameof(ReplayParkedOmni)));
         }
 
@@ -662,20 +662,20 @@ namespace ROR_O
                     // The added false goes before the call and takes over its labels, so a branch
                     // that targeted the call also pushes the new argument. Stop gets a second 0 as
                     // its ParticleSystemStopBehavior argument.
-                    output.Add(ShiftArguments(instruction));
+                    output.Add(LoadFalseBefore(instruction));
                     output.Add(new CodeInstruction(OpCodes.Ldc_I4_0));
                     instruction.operand = stopSelf;
                     stopped++;
                 }
                 else if (instruction.Calls(clear))
                 {
-                    output.Add(ShiftArguments(instruction));
+                    output.Add(LoadFalseBefore(instruction));
                     instruction.operand = clearSelf;
                     cleared++;
                 }
                 else if (instruction.Calls(play))
                 {
-                    output.Add(ShiftArguments(instruction));
+                    output.Add(LoadFalseBefore(instruction));
                     instruction.operand = playSelf;
                     played++;
                 }
@@ -836,9 +836,9 @@ namespace ROR_O
                 parkPushFailed++;
                 RORO.GlobalLogger?.LogWarning(
                     $"Active effect pool could not park {inReturnObject.name}; it was deactivated.");
-                if (Parked.TryGetValue(inReturnObject, out ParkedCopy hidden) && hidden != null && hidden.Hidden)
+                if (Parked.TryGetValue(inReturnObject, out ParkedCopy parked) && parked != null && parked.Hidden)
                 {
-                    RestoreParked(inReturnObject, hidden);
+                    RestoreParked(inReturnObject, parked);
                 }
                 inReturnObject.gameObject.SetActive(false);
                 return true;
@@ -1299,12 +1299,12 @@ namespace ROR_O
         /// exception block markers, so a jump straight to the call can never skip the pushed
         /// argument.
         /// </summary>
-        private static CodeInstruction ShiftArguments(CodeInstruction call)
+        private static CodeInstruction LoadFalseBefore(CodeInstruction call)
         {
-            var keep = new CodeInstruction(OpCodes.Ldc_I4_0);
-            keep.MoveLabelsFrom(call);
-            keep.MoveBlocksFrom(call);
-            return keep;
+            var loadFalse = new CodeInstruction(OpCodes.Ldc_I4_0);
+            loadFalse.MoveLabelsFrom(call);
+            loadFalse.MoveBlocksFrom(call);
+            return loadFalse;
         }
     }
 }

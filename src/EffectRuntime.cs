@@ -345,8 +345,7 @@ namespace ROR_O
                 return;
             }
 
-            Scene loadingScene = SceneManager.GetActiveScene();
-            if (LoadingPhase.BlocksWarmup(loadingScene.name))
+            if (LoadingPhase.BlocksWarmup(SceneManager.GetActiveScene().name))
             {
                 return;
             }
@@ -1034,13 +1033,12 @@ namespace ROR_O
                     return; // Nothing visible, and nothing that would draw without its own renderer enabled.
                 }
 
-                Vector3 drawAt = WarmSpot;
                 for (int i = 0; i < drawMaterials.Count; i++)
                 {
                     // Passing warmCamera limits these draws to the hidden camera. Every collected
                     // material is drawn on the same quad at WarmSpot, 8 units in front of the
                     // camera.
-                    Graphics.DrawMesh(warmMesh, drawAt, Quaternion.identity, drawMaterials[i], WarmLayer, warmCamera);
+                    Graphics.DrawMesh(warmMesh, WarmSpot, Quaternion.identity, drawMaterials[i], WarmLayer, warmCamera);
                 }
 
                 long renderStarted = Stopwatch.GetTimestamp();
@@ -1471,7 +1469,7 @@ namespace ROR_O
 
         private static bool NoteRenderedShaders(GameObject copy, int index)
         {
-            bool firstSighting = false;
+            bool anyShader = false;
 
             // The shared materials, then the trail material of particle renderers.
             Renderer[] renderers = copy.GetComponentsInChildren<Renderer>(true);
@@ -1491,21 +1489,21 @@ namespace ROR_O
 
                 for (int m = 0; m < materials.Length; m++)
                 {
-                    firstSighting |= NoteMaterialShader(materials[m], index);
+                    anyShader |= NoteMaterialShader(materials[m], index);
                 }
 
                 if (renderer is ParticleSystemRenderer particleRenderer)
                 {
-                    firstSighting |= NoteMaterialShader(particleRenderer.trailMaterial, index);
+                    anyShader |= NoteMaterialShader(particleRenderer.trailMaterial, index);
                 }
             }
 
             for (int i = 0; i < drawMaterials.Count; i++)
             {
-                firstSighting |= NoteMaterialShader(drawMaterials[i], index);
+                anyShader |= NoteMaterialShader(drawMaterials[i], index);
             }
 
-            return firstSighting;
+            return anyShader;
         }
 
         private static bool NoteMaterialShader(Material material, int index)
@@ -1615,14 +1613,13 @@ namespace ROR_O
                 return false;
             }
 
-            int needed = target;
             int poolBefore = EffectPools.PoolTotalCount(prefab);
             int checkoutsBefore = EffectPools.CheckoutCount(prefab);
             // True when the prefab was active. It is switched off for the build and switched back
             // on in finally, including on the early return inside the loop.
             bool deactivated = prefab.activeSelf;
-            bool builderCanRestore = false;
-            // Every copy is held until the loop ends, so the pool has to produce needed distinct
+            bool checkoutsStarted = false;
+            // Every copy is held until the loop ends, so the pool has to produce target distinct
             // copies instead of handing one back repeatedly. For example, target 4 with 1 idle
             // gives 4 checkouts: the idle copy comes back first, then 3 new ones.
             heldHelpers.Clear();
@@ -1636,8 +1633,8 @@ namespace ROR_O
 
                 // Set only after the prefab state is changed, so a failure before this point does
                 // not roll back checkout counts that were never raised.
-                builderCanRestore = true;
-                for (int i = 0; i < needed; i++)
+                checkoutsStarted = true;
+                for (int i = 0; i < target; i++)
                 {
                     EffectManagerHelper helper = EffectManager.GetPooledEffect(prefab, Park, Quaternion.identity);
                     if (!helper)
@@ -1654,7 +1651,7 @@ namespace ROR_O
             {
                 settled[index] = true;
                 ReturnHeld(prefabName);
-                if (builderCanRestore)
+                if (checkoutsStarted)
                 {
                     EffectPools.DiscardCheckoutGrowth(prefab, checkoutsBefore);
                 }
@@ -1670,7 +1667,7 @@ namespace ROR_O
                 }
             }
 
-            // The number of copies built comes from growth in the pool total, not from needed,
+            // The number of copies built comes from growth in the pool total, not from target,
             // because some checkouts may have reused idle copies. It is clamped at 0 in case the
             // pool shrank meanwhile.
             int built = EffectPools.PoolTotalCount(prefab) - poolBefore;

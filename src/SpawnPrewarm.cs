@@ -463,22 +463,22 @@ namespace ROR_O
                 {
                     var follower = group.rules[r].followerPrefabAddress;
                     if (follower == null || !follower.RuntimeKeyIsValid()) continue;
-                    var sub = follower.RuntimeKey.ToString();
+                    var key = follower.RuntimeKey.ToString();
                     // Keyed by the runtime key text, so masters that share a display pin it once.
-                    if (!eliteDisplayPins.Add(sub)) continue;
+                    if (!eliteDisplayPins.Add(key)) continue;
                     var typed = new AssetReferenceT<GameObject>(follower.AssetGUID);
                     // A failed pin removes the key, so a later master tries again. eliteDisplays
                     // counts distinct pinned addresses.
                     if (EffectPools.PinAddress(typed).IsValid()) eliteDisplays++;
-                    else eliteDisplayPins.Remove(sub);
+                    else eliteDisplayPins.Remove(key);
                 }
             }
         }
 
         private static void CollectSelectedMasters()
         {
-            var stage = ClassicStageInfo.instance;
-            var selection = stage ? stage.monsterSelection : null;
+            var stageInfo = ClassicStageInfo.instance;
+            var selection = stageInfo ? stageInfo.monsterSelection : null;
             if (selection == null) return;
             // Bosses are warmed when the option is unbound.
             var wantChampions = warmBosses?.Value ?? true;
@@ -611,7 +611,7 @@ namespace ROR_O
         [HarmonyPatch(typeof(NetworkPreloadManager), "HandleMasterPreloadMessage")]
         private static class UseLoadingWindowForMasterList
         {
-            private static MethodInfo preloadCache;
+            private static MethodInfo preloadMethod;
             private static bool missingMethodLogged;
 
             private static void Postfix()
@@ -620,12 +620,12 @@ namespace ROR_O
                 if (!Enabled || !LoadingPhase.IsLoading) return;
                 // A failed lookup is retried on every message, but the warning is written only
                 // once.
-                if (preloadCache == null)
+                if (preloadMethod == null)
                 {
-                    preloadCache = AccessTools.Method(
+                    preloadMethod = AccessTools.Method(
                         typeof(NetworkPreloadManager),
                         "PreloadRequestedMastersCache");
-                    if (preloadCache == null)
+                    if (preloadMethod == null)
                     {
                         if (!missingMethodLogged)
                         {
@@ -637,7 +637,7 @@ namespace ROR_O
                 }
                 // Invoking the patched method through reflection still runs the Prefix above, so
                 // the list is queued during the load.
-                preloadCache.Invoke(null, null);
+                preloadMethod.Invoke(null, null);
             }
         }
 
@@ -655,9 +655,9 @@ namespace ROR_O
                 var body = characterMaster.GetBody();
                 if (!body) return;
                 // Timed only when probes are armed. Otherwise zero is passed to Note.
-                long frameStart = HitchProbes.Armed ? Stopwatch.GetTimestamp() : 0L;
+                long start = HitchProbes.Armed ? Stopwatch.GetTimestamp() : 0L;
                 body.AddTimedBuff(RoR2Content.Buffs.Immune, LateSpawnImmunitySeconds);
-                HitchProbes.Note(HitchProbes.Id.SpawnImmunity, frameStart);
+                HitchProbes.Note(HitchProbes.Id.SpawnImmunity, start);
             }
         }
     }
