@@ -135,7 +135,7 @@ namespace ROR_O
             EnsureStyles();
 
             float plotWidth = Capacity * (BarWidth + BarGap) - BarGap;
-            float panelWidth = plotWidth + LegendHeight;
+            float panelWidth = plotWidth + PanelPad * 2f;
             // 20 + 86 + 16 + 16 gives 138 px of height. The width is 639 + 16 = 655 px.
             float panelHeight = HeaderHeight + PlotHeight + LegendHeight + PanelPad * 2f;
             float x = Screen.width - panelWidth - LegendHeight;
@@ -365,29 +365,29 @@ namespace ROR_O
 
             // Time from the previous frame's end mark to the start of this frame, kept within 0 to
             // delta below.
-            float wall = (float)((Time.realtimeSinceStartupAsDouble - presentStamp) * 1000d);
+            float gap = (float)((Time.realtimeSinceStartupAsDouble - presentStamp) * 1000d);
             float delta = Time.unscaledDeltaTime * 1000f;
             // Deltas under 0.05 ms or over 5 s are dropped rather than plotted.
             if (delta < 0.05f || delta > 5000f)
             {
                 return;
             }
-            if (wall < 0f)
+            if (gap < 0f)
             {
-                wall = 0f;
+                gap = 0f;
             }
-            else if (wall > delta)
+            else if (gap > delta)
             {
-                wall = delta;
+                gap = delta;
             }
 
-            // Example at 60 Hz: delta 20 and wall 6 leave a wait of 14, which is within 16.7, so
-            // the frame is GPU-bound. Delta 40 and wall 5 leave 35, which is not.
-            float wait = delta - wall;
+            // Example at 60 Hz: delta 20 and gap 6 leave work of 14, which is within 16.7, so
+            // the frame is GPU-bound. Delta 40 and gap 5 leave 35, which is not.
+            float work = delta - gap;
             float refreshMs = 1000f / refreshHz;
             // At least a millisecond between present and the next frame counts as GPU-bound when
             // the rest of the frame fit inside one refresh or was no longer than that gap.
-            bool gpu = wall >= WaitFloorMs && (wait <= refreshMs || wall >= wait);
+            bool gpu = gap >= WaitFloorMs && (work <= refreshMs || gap >= work);
             samples[write].Ms = delta;
             samples[write].Gpu = gpu;
             write++;
@@ -415,8 +415,8 @@ namespace ROR_O
                 return false;
             }
 
-            bool added = false;
-            bool present = false;
+            bool beginAdded = false;
+            bool endAdded = false;
             for (int i = 0; i < stages.Length; i++)
             {
                 Type type = stages[i].type;
@@ -425,16 +425,16 @@ namespace ROR_O
                     // PlayerLoopSystem is a struct, so the modified copy must be stored back and
                     // the array set on the loop before SetPlayerLoop.
                     stages[i] = Insert(stages[i], typeof(FrameTimeFrameBegin), OnFrameBegin, false);
-                    added = true;
+                    beginAdded = true;
                 }
                 else if (type == typeof(PostLateUpdate))
                 {
                     stages[i] = Insert(stages[i], typeof(FrameTimePresentEnd), OnPresentEnd, true);
-                    present = true;
+                    endAdded = true;
                 }
             }
 
-            if (!added || !present)
+            if (!beginAdded || !endAdded)
             {
                 LogHookOnce("Frame time graph could not find EarlyUpdate and PostLateUpdate.");
                 return false;

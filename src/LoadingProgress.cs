@@ -135,25 +135,25 @@ namespace ROR_O
 
             var saved = GUI.color;
             float top = 12f;
-            for (int y = 0; y < entries.Count; y++)
+            for (int i = 0; i < entries.Count; i++)
             {
-                RowFade fade = fades[y];
+                RowFade fade = fades[i];
                 if (fade.Presence <= 0.004f) continue;
                 float row = RowHeight * fade.Presence;
                 // A full row has no offset. At presence 0.5 with roll 0 the offset is 4. At
                 // presence 0 with roll 1 it is 8 − 14 = −6, so the row sits 6 points lower.
-                float gone = (1f - fade.Presence) * 8f - fade.Roll * 14f;
+                float offset = (1f - fade.Presence) * 8f - fade.Roll * 14f;
                 // One alpha proportion drives both the ring and the word, so the row fades as
                 // one item instead of the percentage lagging behind its own label.
                 GUI.color = new Color(1f, 1f, 1f, fade.Alpha);
-                GUI.DrawTexture(RingRect(new Vector2(16f, top + 2f - gone)),
+                GUI.DrawTexture(RingRect(new Vector2(16f, top + 2f - offset)),
                     RingTexture(fade.Shown, ringPixels), ScaleMode.StretchToFill, true);
                 // Rounds to the nearest whole percent, so 0.456 becomes 46. The clamp keeps the
                 // index inside the 101 entries of Percents.
-                int step = (int)(fade.Shown * 100f + 0.5f);
-                if (step < 0) step = 0; else if (step > 100) step = 100;
-                GUI.Label(new Rect(44f, top - gone, 56f, 26f), Percents[step], labelStyle);
-                GUI.Label(new Rect(104f, top - gone, 520f, 26f), fade.Label, labelStyle);
+                int percent = (int)(fade.Shown * 100f + 0.5f);
+                if (percent < 0) percent = 0; else if (percent > 100) percent = 100;
+                GUI.Label(new Rect(44f, top - offset, 56f, 26f), Percents[percent], labelStyle);
+                GUI.Label(new Rect(104f, top - offset, 520f, 26f), fade.Label, labelStyle);
                 top += row;
             }
             GUI.color = saved;

@@ -269,12 +269,8 @@ internal static class OptionCopy
             body: "Toward 192 that tick is paid for more copies.",
             details: "How many parked copies may stay active at once. Tests used 96.");
 
-    /// <summary>
-    /// The "Experimental" colour literal is repeated in WarmShaders. A colour change needs both
-    /// edits.
-    /// </summary>
     internal static string WarmFullPeak =>
-        OptionText.Build(badge: OptionText.Badge("Experimental", "#FFDD44"),
+        OptionText.Build(badge: OptionText.Badge("Experimental", OptionText.Experimental),
             load:
             OptionText.Channels(
                 OptionText.Cost(
@@ -293,7 +289,7 @@ internal static class OptionCopy
     /// as 0.47. If either total is measured again, work out the per-call figure again.
     /// </summary>
     internal static string WarmShaders =>
-        OptionText.Build(badge: OptionText.Badge("Experimental", "#FFDD44"),
+        OptionText.Build(badge: OptionText.Badge("Experimental", OptionText.Experimental),
             load:
             OptionText.Channels(
                 OptionText.Cost(
@@ -351,12 +347,11 @@ internal static class OptionCopy
 
     /// <summary>
     /// This is built inline rather than through Readout, which fills only details. NetworkDebug,
-    /// ShaderStatus, EffectLog and HitchWatch do the same and repeat the "#7EB6FF" literal. A
-    /// colour change must touch each of them as well as Readout.
+    /// ShaderStatus, EffectLog and HitchWatch do the same.
     /// </summary>
     internal static string MobLog =>
         OptionText.Build(
-            badge: OptionText.Badge("Readout", "#7EB6FF"),
+            badge: OptionText.Badge("Readout", OptionText.Readout),
             load: ReadoutLoad,
             body: "The log grows while this stays on.",
             details: "Writes the spawn-prewarm counts once a second.");
@@ -369,14 +364,14 @@ internal static class OptionCopy
 
     internal static string ShaderStatus =>
         OptionText.Build(
-            badge: OptionText.Badge("Readout", "#7EB6FF"),
+            badge: OptionText.Badge("Readout", OptionText.Readout),
             load: ReadoutLoad,
             body: "The lines are the latest calls at or over 1 ms, not the slowest ones. The release build does not log Shader.CreateGPUProgram.",
             details: "Draws how far the hidden draws have got, the Camera.Render count and sum, and the latest calls that took at least 1 ms.");
 
     internal static string EffectLog =>
         OptionText.Build(
-            badge: OptionText.Badge("Readout", "#7EB6FF"),
+            badge: OptionText.Badge("Readout", OptionText.Readout),
             load: ReadoutLoad,
             body: "The log grows while this stays on.",
             details: "Writes the effect-pool counts once a second.");
@@ -386,13 +381,13 @@ internal static class OptionCopy
     /// </summary>
     internal static string LateImmunity =>
         OptionText.Build(
-            badge: OptionText.Badge("Gameplay", "#F0A35A"),
+            badge: OptionText.Badge("Gameplay", OptionText.Gameplay),
             body: "The host applies it. A joining client cannot. Revives already get 3 seconds, and this does not replace that.",
             details: "When a player other than the host spawns on a stage, the host grants them Immune for 5 seconds.");
 
     internal static string NetworkDebug =>
         OptionText.Build(
-            badge: OptionText.Badge("Readout", "#7EB6FF"),
+            badge: OptionText.Badge("Readout", OptionText.Readout),
             load: ReadoutLoad,
             body: "A client sees other players' links only when the host also has ROR-O.",
             details: "Shows each player's Steam connection in the lobby and on the ally card. Version is red when it is not yours.");
@@ -406,7 +401,7 @@ internal static class OptionCopy
 
     internal static string HitchWatch =>
         OptionText.Build(
-            badge: OptionText.Badge("Readout", "#7EB6FF"),
+            badge: OptionText.Badge("Readout", OptionText.Readout),
             load: OptionText.Channels(OptionText.Cost("CPU", "Low", "ms N/D."), OptionText.Save("CPU", "N/A")),
             body: "No managed call tree. With the Mono profiler, both overheads are in the times.",
             details: "Reads Unity's counters every frame and writes the slow tail. Applies immediately.");
@@ -425,7 +420,7 @@ internal static class OptionCopy
     /// </summary>
     internal static string MonoProfiler =>
         OptionText.Build(
-            badge: OptionText.Badge("Restart", "#FF7A7A"),
+            badge: OptionText.Badge("Restart", OptionText.Restart),
             load: OptionText.Channels(
                 OptionText.Cost("CPU", "High", "its overhead is inside every time it records. ms N/D. 1% N/D."),
                 OptionText.Save("CPU", "N/A")),
@@ -471,7 +466,7 @@ internal static class OptionCopy
     private static string BoneStep(string body) => OptionText.Build(load: BoneStepLoad, details: body);
 
     private static string Readout(string body) => OptionText.Build(
-        badge: OptionText.Badge("Readout", "#7EB6FF"),
+        badge: OptionText.Badge("Readout", OptionText.Readout),
         load: ReadoutLoad,
         details: body);
 }

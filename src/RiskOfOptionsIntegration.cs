@@ -123,32 +123,32 @@ namespace ROR_O
             // These predicates read the entry's current value each time they are called, so
             // toggling the check box enables or greys out its dependents. A missing toggle entry
             // counts as off.
-            Func<bool> DamageNumberShedingDisabled =
+            Func<bool> DamageNumberSheddingDisabled =
                 () => catalog.EnableDamageNumberLoadShedding?.Value != true;
             menu.CheckBox(catalog.EnableDamageNumberLoadShedding);
-            menu.IntSlider(catalog.SoftParticleCap, 1, 800, DamageNumberShedingDisabled);
-            menu.IntSlider(catalog.HardParticleCap, 1, 800, DamageNumberShedingDisabled);
-            menu.IntSlider(catalog.AbsoluteParticleCap, 1, 800, DamageNumberShedingDisabled);
-            menu.IntSlider(catalog.SoftSpawnsPerFrame, 1, 200, DamageNumberShedingDisabled);
-            menu.IntSlider(catalog.HardSpawnsPerFrame, 1, 200, DamageNumberShedingDisabled);
-            menu.IntSlider(catalog.AbsoluteSpawnsPerFrame, 1, 200, DamageNumberShedingDisabled);
+            menu.IntSlider(catalog.SoftParticleCap, 1, 800, DamageNumberSheddingDisabled);
+            menu.IntSlider(catalog.HardParticleCap, 1, 800, DamageNumberSheddingDisabled);
+            menu.IntSlider(catalog.AbsoluteParticleCap, 1, 800, DamageNumberSheddingDisabled);
+            menu.IntSlider(catalog.SoftSpawnsPerFrame, 1, 200, DamageNumberSheddingDisabled);
+            menu.IntSlider(catalog.HardSpawnsPerFrame, 1, 200, DamageNumberSheddingDisabled);
+            menu.IntSlider(catalog.AbsoluteSpawnsPerFrame, 1, 200, DamageNumberSheddingDisabled);
             menu.StepSlider(catalog.SoftPeakDamageFraction, 0f, 1f, 0.01f, "0.00",
-                DamageNumberShedingDisabled);
+                DamageNumberSheddingDisabled);
             menu.StepSlider(catalog.HardPeakDamageFraction, 0f, 1f, 0.01f, "0.00",
-                DamageNumberShedingDisabled);
+                DamageNumberSheddingDisabled);
             menu.StepSlider(catalog.AbsolutePeakDamageFraction, 0f, 1f, 0.01f, "0.00",
-                DamageNumberShedingDisabled);
+                DamageNumberSheddingDisabled);
             menu.StepSlider(catalog.SoftMinimumDamage, 0f, 100f, 0.5f, "0.0",
-                DamageNumberShedingDisabled);
+                DamageNumberSheddingDisabled);
             menu.StepSlider(catalog.HardMinimumDamage, 0f, 100f, 0.5f, "0.0",
-                DamageNumberShedingDisabled);
+                DamageNumberSheddingDisabled);
             menu.StepSlider(catalog.AbsoluteMinimumDamage, 0f, 100f, 0.5f, "0.0",
-                DamageNumberShedingDisabled);
+                DamageNumberSheddingDisabled);
             menu.StepSlider(catalog.PeakDamageHalfLifeSeconds, 0.05f, 10f, 0.05f, "0.00",
-                DamageNumberShedingDisabled);
+                DamageNumberSheddingDisabled);
             // The second positional argument of CheckBox is disabledWhen, not a display name.
-            menu.CheckBox(catalog.PreserveCriticalHits, DamageNumberShedingDisabled);
-            menu.CheckBox(catalog.PreserveImportantColors, DamageNumberShedingDisabled);
+            menu.CheckBox(catalog.PreserveCriticalHits, DamageNumberSheddingDisabled);
+            menu.CheckBox(catalog.PreserveImportantColors, DamageNumberSheddingDisabled);
             menu.Choice(catalog.DynamicBonesProfile);
             Func<bool> DynamicInvisibleThrottlingDisabled =
                 () => catalog.EnableDynamicBoneInvisibleThrottling?.Value != true;
