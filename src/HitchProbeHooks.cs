@@ -27,21 +27,21 @@ namespace ROR_O
             }
             installed = true;
 
-            Try(harmony, typeof(SphereSearch), "RefreshCandidates", "Sphere", Type.EmptyTypes);
-            Try(harmony, typeof(SphereSearch), "OrderCandidatesByDistance", "Sort", Type.EmptyTypes);
-            Try(harmony, typeof(SphereSearch), "FilterCandidatesByDistinctHurtBoxEntities", "Distinct", Type.EmptyTypes);
-            Try(harmony, typeof(SphereSearch), "FilterCandidatesByHurtBoxTeam", "Team", Type.EmptyTypes);
-            Try(harmony, typeof(RadialForce), "SearchForTargets", "Radial", Type.EmptyTypes);
-            Try(harmony, typeof(RadialForce), "ApplyPullToHurtBox", "Pull", Type.EmptyTypes);
-            Try(harmony, typeof(EquipmentSlot), "FireTeamWarCry", "WarCry", Type.EmptyTypes);
+            TryPatch(harmony, typeof(SphereSearch), "RefreshCandidates", "Sphere", Type.EmptyTypes);
+            TryPatch(harmony, typeof(SphereSearch), "OrderCandidatesByDistance", "Sort", Type.EmptyTypes);
+            TryPatch(harmony, typeof(SphereSearch), "FilterCandidatesByDistinctHurtBoxEntities", "Distinct", Type.EmptyTypes);
+            TryPatch(harmony, typeof(SphereSearch), "FilterCandidatesByHurtBoxTeam", "Team", Type.EmptyTypes);
+            TryPatch(harmony, typeof(RadialForce), "SearchForTargets", "Radial", Type.EmptyTypes);
+            TryPatch(harmony, typeof(RadialForce), "ApplyPullToHurtBox", "Pull", Type.EmptyTypes);
+            TryPatch(harmony, typeof(EquipmentSlot), "FireTeamWarCry", "WarCry", Type.EmptyTypes);
             // SpawnEffect is matched by its exact parameter types to pick one overload.
-            Try(harmony, typeof(EffectManager), "SpawnEffect",
+            TryPatch(harmony, typeof(EffectManager), "SpawnEffect",
                 "Effect", new Type[] { typeof(EffectIndex), typeof(EffectData), typeof(bool) });
-            Try(harmony, typeof(BaseAI), "ManagedFixedUpdate", "Ai", Type.EmptyTypes);
-            Try(harmony, typeof(NodeGraphNavigationSystem), "UpdateAgent", "Path", Type.EmptyTypes);
-            Try(harmony, typeof(SmoothTrailMesh), "LateUpdate", "Trail", Type.EmptyTypes);
-            Try(harmony, typeof(NetworkIdentity), "UNetUpdate", "UNet", Type.EmptyTypes);
-            Try(harmony, typeof(OrbEffectSingleton), "Update", "Orb", Type.EmptyTypes);
+            TryPatch(harmony, typeof(BaseAI), "ManagedFixedUpdate", "Ai", Type.EmptyTypes);
+            TryPatch(harmony, typeof(NodeGraphNavigationSystem), "UpdateAgent", "Path", Type.EmptyTypes);
+            TryPatch(harmony, typeof(SmoothTrailMesh), "LateUpdate", "Trail", Type.EmptyTypes);
+            TryPatch(harmony, typeof(NetworkIdentity), "UNetUpdate", "UNet", Type.EmptyTypes);
+            TryPatch(harmony, typeof(OrbEffectSingleton), "Update", "Orb", Type.EmptyTypes);
         }
 
         internal static void Uninstall(Harmony harmony)
@@ -55,7 +55,7 @@ namespace ROR_O
             installed = false;
         }
 
-        private static void Try(Harmony harmony, Type type, string method, string probe, params Type[] args)
+        private static void TryPatch(Harmony harmony, Type type, string method, string probe, params Type[] args)
         {
             // With no argument types the method is looked up by name alone.
             MethodInfo target = args.Length == 0 ? AccessTools.Method(type, method) : AccessTools.Method(type, method, args);

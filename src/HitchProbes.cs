@@ -10,7 +10,7 @@ namespace ROR_O
     {
         internal static bool Armed { get; set; }
         /// <summary>
-        /// Order must match MethodNames, and Count must equal the 22-entry method arrays.
+        /// Order must match MethodNames.
         /// </summary>
         internal enum Id
         {
@@ -40,7 +40,7 @@ namespace ROR_O
         }
 
         /// <summary>
-        /// Order must match PhaseNames, and Count must equal the 10-entry phase arrays.
+        /// Order must match PhaseNames.
         /// </summary>
         internal enum Phase
         {
@@ -78,25 +78,22 @@ namespace ROR_O
             "NetworkIdentity.UNetUpdate", "OrbEffectSingleton.Update"
         };
 
-        /// <summary>
-        /// The sizes are written out and must change together with Id.Count and Phase.Count.
-        /// </summary>
-        private static readonly long[] PhaseLive = new long[10];
-        private static readonly long[] MethodLive = new long[22];
-        private static readonly int[] CallsLive = new int[22];
-        private static readonly long[] PhaseFrame = new long[10];
-        private static readonly long[] MethodFrame = new long[22];
-        private static readonly int[] CallsFrame = new int[22];
+        private static readonly long[] PhaseLive = new long[(int)Phase.Count];
+        private static readonly long[] MethodLive = new long[(int)Id.Count];
+        private static readonly int[] CallsLive = new int[(int)Id.Count];
+        private static readonly long[] PhaseFrame = new long[(int)Phase.Count];
+        private static readonly long[] MethodFrame = new long[(int)Id.Count];
+        private static readonly int[] CallsFrame = new int[(int)Id.Count];
 
         // Frames recorded since the last interval line only.
-        private static readonly long[] PhaseWindow = new long[10];
-        private static readonly long[] MethodWindow = new long[22];
-        private static readonly int[] CallsWindow = new int[22];
+        private static readonly long[] PhaseWindow = new long[(int)Phase.Count];
+        private static readonly long[] MethodWindow = new long[(int)Id.Count];
+        private static readonly int[] CallsWindow = new int[(int)Id.Count];
 
         // A copy of the published frame, kept by Hold.
-        private static readonly long[] PhaseHeld = new long[10];
-        private static readonly long[] MethodHeld = new long[22];
-        private static readonly int[] CallsHeld = new int[22];
+        private static readonly long[] PhaseHeld = new long[(int)Phase.Count];
+        private static readonly long[] MethodHeld = new long[(int)Id.Count];
+        private static readonly int[] CallsHeld = new int[(int)Id.Count];
 
         internal static void AddPhase(Phase phase, long ticks)
         {
@@ -196,7 +193,7 @@ namespace ROR_O
 
         private static void AppendPhases(System.Text.StringBuilder line, long[] ticks, int frames)
         {
-            bool first = false;
+            bool wroteAny = false;
             for (int i = 0; i < ticks.Length; i++)
             {
                 // Per-frame average in microseconds. Phases under 1 µs per frame are left out,
@@ -207,16 +204,16 @@ namespace ROR_O
                 {
                     continue;
                 }
-                if (first)
+                if (wroteAny)
                 {
                     line.Append(';');
                 }
-                first = true;
+                wroteAny = true;
                 line.Append(PhaseNames[i]);
                 line.Append(':');
                 line.Append(micros);
             }
-            if (first)
+            if (wroteAny)
             {
                 line.Append('|');
             }
@@ -224,7 +221,7 @@ namespace ROR_O
 
         private static void AppendMethods(System.Text.StringBuilder line, long[] ticks, int[] calls, int frames)
         {
-            bool first = false;
+            bool wroteAny = false;
             for (int i = 0; i < ticks.Length; i++)
             {
                 if (calls[i] <= 0 && ticks[i] <= 0L)
@@ -240,11 +237,11 @@ namespace ROR_O
                 {
                     continue;
                 }
-                if (first)
+                if (wroteAny)
                 {
                     line.Append(';');
                 }
-                first = true;
+                wroteAny = true;
                 line.Append(MethodNames[i]);
                 line.Append(':');
                 line.Append(micros);

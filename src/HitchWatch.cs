@@ -240,9 +240,9 @@ internal sealed partial class HitchWatch : MonoBehaviour
         TickClocks();
 
         // Logged once per start, after warmup, to say which source render_ms comes from.
-        if (!gpuMissingLogged && ringCount >= WarmupFrames)
+        if (!renderSourceLogged && ringCount >= WarmupFrames)
         {
-            gpuMissingLogged = true;
+            renderSourceLogged = true;
             RORO.GlobalLogger?.LogInfo(gpuSeen
                 ? "Hitch watch render time is GPU frame time."
                 : "Hitch watch has no GPU timings. render_ms is CPU time after LateUpdate.");
@@ -390,14 +390,14 @@ internal sealed partial class HitchWatch : MonoBehaviour
             return;
         }
 
-        int frameUsValue = Us(frame.RenderMs);
+        int renderUsValue = Us(frame.RenderMs);
         int cpuUsValue = Us(frame.CpuMs);
 
         // A frame must pass the percentile and also sit at least NoiseUs above the median.
         // Example: a render median of 8000 us and p99 of 8400 us still require 10000 us, so a
         // tight distribution does not flag small jitter.
-        bool renderAboveP999 = frameUsValue >= renderP999Us && frameUsValue >= renderMedianUs + NoiseUs;
-        bool renderAboveP99 = frameUsValue >= renderP99Us && frameUsValue >= renderMedianUs + NoiseUs;
+        bool renderAboveP999 = renderUsValue >= renderP999Us && renderUsValue >= renderMedianUs + NoiseUs;
+        bool renderAboveP99 = renderUsValue >= renderP99Us && renderUsValue >= renderMedianUs + NoiseUs;
         bool cpuAboveP999 = cpuUsValue >= cpuP999Us && cpuUsValue >= cpuMedianUs + NoiseUs;
         bool cpuAboveP99 = cpuUsValue >= cpuP99Us && cpuUsValue >= cpuMedianUs + NoiseUs;
 
@@ -1106,7 +1106,7 @@ internal sealed partial class HitchWatch : MonoBehaviour
     private static bool phasesInstalled;
     private static bool frameClosed;
     private static bool gpuSeen;
-    private static bool gpuMissingLogged;
+    private static bool renderSourceLogged;
     private static int fixedState;
     private static long lastManagedBytes;
 
@@ -1131,7 +1131,7 @@ internal sealed partial class HitchWatch : MonoBehaviour
         frameClosed = false;
         fixedState = 0;
         gpuSeen = false;
-        gpuMissingLogged = false;
+        renderSourceLogged = false;
         lastManagedBytes = 0;
         stampUpdateStart = 0;
         stampUpdateEnd = 0;
