@@ -23,8 +23,8 @@ internal static class OptimizeSphereSearch
 
     private static Func<Array, int, float> readDistance;
     private static Func<Array, int, HealthComponent> readHealth;
-    private static FieldInfo sortMappingField, sortCountField, sortBufferField;
-    private static MethodInfo sortHealthFilter;
+    private static FieldInfo candidatesMappingField, candidatesCountField, candidatesBufferField;
+    private static MethodInfo healthFilterMethod;
     /// <summary>
     /// Scratch buffers are reused by every call, so a search allocates nothing. Only Ensure
     /// replaces them, and it keeps all three the same length.
@@ -62,10 +62,10 @@ internal static class OptimizeSphereSearch
             // while they build the new bodies.
             readDistance = CompileDistance(candidate, distance);
             readHealth = CompileHealth(candidate, hurtBox, health);
-            sortMappingField = mapping;
-            sortCountField = count;
-            sortBufferField = bufferField;
-            sortHealthFilter = filter;
+            candidatesMappingField = mapping;
+            candidatesCountField = count;
+            candidatesBufferField = bufferField;
+            healthFilterMethod = filter;
 
             // The catch only logs. If the second Patch throws, the first stays applied.
             harmony.Patch(
@@ -130,8 +130,7 @@ internal static class OptimizeSphereSearch
             healths[i] = readHealth(buffer, mapping[i]);
         }
 
-        // This local shadows the static kept array, so the array below is qualified by class name.
-        int kept = 0;
+        int keptCount = 0;
         for (int i = 0; i < originalCount; i++)
         {
             HealthComponent health = healths[i];
@@ -142,10 +141,10 @@ internal static class OptimizeSphereSearch
             }
 
             bool exists = false;
-            for (int j = 0; j < kept; j++)
+            for (int j = 0; j < keptCount; j++)
             {
                 // ReferenceEquals compares identity without Unity's overloaded ==.
-                if (ReferenceEquals(OptimizeSphereSearch.kept[j], health))
+                if (ReferenceEquals(kept[j], health))
                 {
                     exists = true;
                     break;
@@ -154,15 +153,15 @@ internal static class OptimizeSphereSearch
 
             if (!exists)
             {
-                OptimizeSphereSearch.kept[kept] = health;
+                kept[keptCount] = health;
                 // The write index never passes i, so compacting in place never overwrites an
                 // unread entry. The first occurrence wins, so after Sort the nearest hurt box per
                 // health survives. Healths [H1,H2,H1,null] keep mapping[0..1] and count becomes 2.
-                mapping[kept++] = mapping[i];
+                mapping[keptCount++] = mapping[i];
             }
         }
 
-        count = kept;
+        count = keptCount;
     }
 
     private static void Ensure(int count)
@@ -241,11 +240,11 @@ internal static class OptimizeSphereSearch
         var replacement = new List<CodeInstruction>
         {
             new(OpCodes.Ldarg_0),
-            new(OpCodes.Ldfld, sortMappingField),
+            new(OpCodes.Ldfld, candidatesMappingField),
             new(OpCodes.Ldarg_0),
-            new(OpCodes.Ldfld, sortCountField),
+            new(OpCodes.Ldfld, candidatesCountField),
             new(OpCodes.Ldarg_0),
-            new(OpCodes.Ldfld, sortBufferField),
+            new(OpCodes.Ldfld, candidatesBufferField),
             new(OpCodes.Call, AccessTools.Method(typeof(OptimizeSphereSearch), nameof(Sort))),
             new(OpCodes.Ret)
         };
@@ -260,13 +259,13 @@ internal static class OptimizeSphereSearch
         var replacement = new List<CodeInstruction>
         {
             new(OpCodes.Ldarg_0),
-            new(OpCodes.Call, sortHealthFilter),
+            new(OpCodes.Call, healthFilterMethod),
             new(OpCodes.Ldarg_0),
-            new(OpCodes.Ldfld, sortMappingField),
+            new(OpCodes.Ldfld, candidatesMappingField),
             new(OpCodes.Ldarg_0),
-            new(OpCodes.Ldflda, sortCountField),
+            new(OpCodes.Ldflda, candidatesCountField),
             new(OpCodes.Ldarg_0),
-            new(OpCodes.Ldfld, sortBufferField),
+            new(OpCodes.Ldfld, candidatesBufferField),
             new(OpCodes.Call, AccessTools.Method(typeof(OptimizeSphereSearch), nameof(Unique))),
             new(OpCodes.Ret)
         };

@@ -15,7 +15,7 @@ internal static class ReuseSmoothTrailMeshPatch
 {
     private static ConfigEntry<bool> entry;
     private static UploadTriangles uploadTriangles;
-    private static bool uploadReady;
+    private static bool uploadLookupDone;
 
     internal static void Register(RORO plugin)
     {
@@ -105,11 +105,11 @@ internal static class ReuseSmoothTrailMeshPatch
     // The 9-argument SetTrianglesImpl takes a range and a baseVertex.
     private static bool PrepareUpload()
     {
-        if (uploadReady) return uploadTriangles != null;
+        if (uploadLookupDone) return uploadTriangles != null;
 
         // This is set before the lookup, so a failure is logged once and the vanilla rebuild is
         // used from then on.
-        uploadReady = true;
+        uploadLookupDone = true;
         var method = AccessTools.Method(typeof(Mesh), "SetTrianglesImpl");
         if (method == null)
         {
