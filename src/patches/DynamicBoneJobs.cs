@@ -181,11 +181,10 @@ namespace ROR_O.patches {
             // A layout change still goes through the queue, so a bone sent to the main thread gets
             // another chance to be simulated here.
             if (slot.UseVanilla && !slot.LayoutDirty) return false;
-            float dt = Time.deltaTime;
             // StepCount later advances m_Time on the main thread. This value lets a main-thread
             // fallback restart from the time as it was before the step.
             float timeBeforeStep = TimeRef(bone);
-            Pending.Add(new PendingBone { Slot = slot, DeltaTime = dt, TimeBeforeStep = timeBeforeStep });
+            Pending.Add(new PendingBone { Slot = slot, DeltaTime = Time.deltaTime, TimeBeforeStep = timeBeforeStep });
             return true;
         }
 
@@ -1191,25 +1190,25 @@ namespace ROR_O.patches {
                 float minimum = capsuleRadius + particleRadius;
                 float minimumSqr = minimum * minimum;
                 Vector3 segment = p1 - p0;
-                Vector3 pointToP0 = position - p0;
-                float dot = Vector3.Dot(pointToP0, segment);
+                Vector3 offset = position - p0;
+                float dot = Vector3.Dot(offset, segment);
                 if (dot <= 0f) {
-                    float distanceSqr = pointToP0.sqrMagnitude;
-                    if (distanceSqr > 0f && distanceSqr < minimumSqr) position = p0 + pointToP0 * (minimum / Mathf.Sqrt(distanceSqr));
+                    float distanceSqr = offset.sqrMagnitude;
+                    if (distanceSqr > 0f && distanceSqr < minimumSqr) position = p0 + offset * (minimum / Mathf.Sqrt(distanceSqr));
                     return;
                 }
                 float segmentLengthSqr = segment.sqrMagnitude;
                 if (dot >= segmentLengthSqr) {
-                    pointToP0 = position - p1;
-                    float distanceSqr = pointToP0.sqrMagnitude;
-                    if (distanceSqr > 0f && distanceSqr < minimumSqr) position = p1 + pointToP0 * (minimum / Mathf.Sqrt(distanceSqr));
+                    offset = position - p1;
+                    float distanceSqr = offset.sqrMagnitude;
+                    if (distanceSqr > 0f && distanceSqr < minimumSqr) position = p1 + offset * (minimum / Mathf.Sqrt(distanceSqr));
                 } else if (segmentLengthSqr > 0f) {
                     dot /= segmentLengthSqr;
-                    pointToP0 -= segment * dot;
-                    float projectedLengthSqr = pointToP0.sqrMagnitude;
+                    offset -= segment * dot;
+                    float projectedLengthSqr = offset.sqrMagnitude;
                     if (projectedLengthSqr > 0f && projectedLengthSqr < minimumSqr) {
                         float projectedLength = Mathf.Sqrt(projectedLengthSqr);
-                        position += pointToP0 * ((minimum - projectedLength) / projectedLength);
+                        position += offset * ((minimum - projectedLength) / projectedLength);
                     }
                 }
             }
@@ -1222,25 +1221,25 @@ namespace ROR_O.patches {
                 float maximum = capsuleRadius - particleRadius;
                 float maximumSqr = maximum * maximum;
                 Vector3 segment = p1 - p0;
-                Vector3 pointToP0 = position - p0;
-                float dot = Vector3.Dot(pointToP0, segment);
+                Vector3 offset = position - p0;
+                float dot = Vector3.Dot(offset, segment);
                 if (dot <= 0f) {
-                    float distanceSqr = pointToP0.sqrMagnitude;
-                    if (distanceSqr > maximumSqr) position = p0 + pointToP0 * (maximum / Mathf.Sqrt(distanceSqr));
+                    float distanceSqr = offset.sqrMagnitude;
+                    if (distanceSqr > maximumSqr) position = p0 + offset * (maximum / Mathf.Sqrt(distanceSqr));
                     return;
                 }
                 float segmentLengthSqr = segment.sqrMagnitude;
                 if (dot >= segmentLengthSqr) {
-                    pointToP0 = position - p1;
-                    float distanceSqr = pointToP0.sqrMagnitude;
-                    if (distanceSqr > maximumSqr) position = p1 + pointToP0 * (maximum / Mathf.Sqrt(distanceSqr));
+                    offset = position - p1;
+                    float distanceSqr = offset.sqrMagnitude;
+                    if (distanceSqr > maximumSqr) position = p1 + offset * (maximum / Mathf.Sqrt(distanceSqr));
                 } else if (segmentLengthSqr > 0f) {
                     dot /= segmentLengthSqr;
-                    pointToP0 -= segment * dot;
-                    float projectedLengthSqr = pointToP0.sqrMagnitude;
+                    offset -= segment * dot;
+                    float projectedLengthSqr = offset.sqrMagnitude;
                     if (projectedLengthSqr > maximumSqr) {
                         float projectedLength = Mathf.Sqrt(projectedLengthSqr);
-                        position += pointToP0 * ((maximum - projectedLength) / projectedLength);
+                        position += offset * ((maximum - projectedLength) / projectedLength);
                     }
                 }
             }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
@@ -21,8 +20,7 @@ public static class DynamicBoneLateUpdatePatch
 		}
 		announced = true;
 
-		MethodInfo methodInfo = AccessTools.DeclaredMethod(typeof(DynamicBone), "LateUpdate");
-		if (methodInfo == null)
+		if (AccessTools.DeclaredMethod(typeof(DynamicBone), "LateUpdate") == null)
 		{
 			RORO.GlobalLogger?.LogWarning("DynamicBone.LateUpdate not found, skipping DynamicBone optimization.");
 			return false;
@@ -52,12 +50,12 @@ public static class DynamicBoneLateUpdatePatch
 
 	private static void Postfix(long __state)
 	{
-		long num = Stopwatch.GetTimestamp() - __state;
-		DynamicBoneJobs.Stats.LateUpdateTicks += num;
+		long elapsed = Stopwatch.GetTimestamp() - __state;
+		DynamicBoneJobs.Stats.LateUpdateTicks += elapsed;
 		DynamicBoneJobs.Stats.LateUpdateCalls++;
 		if (HitchProbes.Armed)
 		{
-			HitchProbes.Add(HitchProbes.Id.DynBone, num);
+			HitchProbes.Add(HitchProbes.Id.DynBone, elapsed);
 		}
 	}
 }
