@@ -55,20 +55,20 @@ internal static class NetworkDebugText
 		}
 		string extra = FormatExtra(steamId);
 
-		PlayerNameMeta component = label.GetComponent<PlayerNameMeta>();
+		PlayerNameMeta meta = label.GetComponent<PlayerNameMeta>();
 		// Skip only while the label still shows our last text with the same extra; a name the game
 		// rewrote differs and is stripped again.
-		if (component != null && component.TryKeep(label.text, extra))
+		if (meta != null && meta.TryKeep(label.text, extra))
 		{
 			return;
 		}
 		string baseText = Strip(label.text ?? "");
 
-		if (component == null)
+		if (meta == null)
 		{
-			component = label.gameObject.AddComponent<PlayerNameMeta>();
+			meta = label.gameObject.AddComponent<PlayerNameMeta>();
 		}
-		component.Apply(baseText, extra);
+		meta.Apply(baseText, extra);
 	}
 
 	public static void Clear(TMP_Text label)
@@ -77,65 +77,63 @@ internal static class NetworkDebugText
 		{
 			return;
 		}
-		PlayerNameMeta component = label.GetComponent<PlayerNameMeta>();
-		string text = Strip(label.text ?? "");
+		PlayerNameMeta meta = label.GetComponent<PlayerNameMeta>();
+		string baseText = Strip(label.text ?? "");
 
-		if (component != null)
+		if (meta != null)
 		{
-			component.Apply(text, null);
+			meta.Apply(baseText, null);
 			return;
 		}
-		if (!string.Equals(label.text, text, StringComparison.Ordinal))
+		if (!string.Equals(label.text, baseText, StringComparison.Ordinal))
 		{
-			label.text = text;
+			label.text = baseText;
 		}
 	}
 
 	private static string FormatExtra(ulong steamId)
 	{
-		bool flag = NetworkLinkDebug.TryDescribeVersion(steamId, out var summary, out var mismatch);
-		string text = NetworkLinkDebug.Describe(steamId) ?? "";
-		bool flag2 = !flag && NetworkLinkDebug.ShouldWaitForVersion(steamId);
+		bool haveVersion = NetworkLinkDebug.TryDescribeVersion(steamId, out var summary, out var mismatch);
+		string link = NetworkLinkDebug.Describe(steamId) ?? "";
+		bool waiting = !haveVersion && NetworkLinkDebug.ShouldWaitForVersion(steamId);
 
 		// Reuse the built string while every input matches the cached one.
-		if (Extras.TryGetValue(steamId, out var value) && string.Equals(value.Version, summary, StringComparison.Ordinal) && string.Equals(value.Link, text, StringComparison.Ordinal) && value.Mismatch == mismatch && value.Waiting == flag2)
+		if (Extras.TryGetValue(steamId, out var cached) && string.Equals(cached.Version, summary, StringComparison.Ordinal) && string.Equals(cached.Link, link, StringComparison.Ordinal) && cached.Mismatch == mismatch && cached.Waiting == waiting)
 		{
-			return value.Text;
+			return cached.Text;
 		}
-		string text2 = BuildExtra(flag, summary, mismatch, text, flag2);
+		string extra = BuildExtra(haveVersion, summary, mismatch, link, waiting);
 		Extras[steamId] = new ExtraCache
 		{
 			Version = summary ?? "",
-			Link = text,
+			Link = link,
 			Mismatch = mismatch,
-			Waiting = flag2,
-			Text = text2
+			Waiting = waiting,
+			Text = extra
 		};
-		return text2;
+		return extra;
 	}
 
 	private static string BuildExtra(bool haveVersion, string version, bool mismatch, string link, bool waiting)
 	{
-		bool flag = link.Length > 0;
+		bool hasLink = link.Length > 0;
 		// Nothing is known and a version is still awaited, so null leaves the plain name.
-		if (!haveVersion && !flag && waiting)
+		if (!haveVersion && !hasLink && waiting)
 		{
 			return null;
 		}
 		ExtraBuilder.Clear();
 		if (haveVersion)
 		{
-			// These literals must match the marker strings IndexOfMarker searches for, or Strip
-			// will not remove them.
-			AppendTag(" <size=70%><color=#", mismatch ? "FF5C5C" : "A9C3D4", version);
+			AppendTag(VersionOpen, mismatch ? MismatchColor : MatchColor, version);
 		}
 		else if (!waiting)
 		{
-			AppendTag(" <size=70%><color=#", "A9C3D4", "нет данных");
+			AppendTag(VersionOpen, MatchColor, Missing);
 		}
-		if (flag)
+		if (hasLink)
 		{
-			AppendTag("\n<size=62%><color=#", "A9C3D4", link);
+			AppendTag(DebugOpen, MatchColor, link);
 		}
 		if (ExtraBuilder.Length == 0)
 		{
@@ -150,38 +148,38 @@ internal static class NetworkDebugText
 		ExtraBuilder.Append(color);
 		ExtraBuilder.Append('>');
 		ExtraBuilder.Append(body);
-		ExtraBuilder.Append("</color></size>");
+		ExtraBuilder.Append(Close);
 	}
 
 	private static string Strip(string text)
 	{
-		int num = IndexOfMarker(text);
-		if (num < 0)
+		int cut = IndexOfMarker(text);
+		if (cut < 0)
 		{
 			return text;
 		}
-		return text.Substring(0, num);
+		return text.Substring(0, cut);
 	}
 
 	private static int IndexOfMarker(string text)
 	{
 		// Cut at whichever marker comes first, since the extra starts with the version marker or
 		// with the link marker when no version is shown.
-		int num = text.IndexOf(" <size=70%><color=#", StringComparison.Ordinal);
-		int num2 = text.IndexOf("\n<size=62%><color=#", StringComparison.Ordinal);
-		if (num < 0)
+		int versionAt = text.IndexOf(VersionOpen, StringComparison.Ordinal);
+		int linkAt = text.IndexOf(DebugOpen, StringComparison.Ordinal);
+		if (versionAt < 0)
 		{
-			return num2;
+			return linkAt;
 		}
-		if (num2 < 0)
+		if (linkAt < 0)
 		{
-			return num;
+			return versionAt;
 		}
-		if (num >= num2)
+		if (versionAt >= linkAt)
 		{
-			return num2;
+			return linkAt;
 		}
-		return num;
+		return versionAt;
 	}
 }
 
@@ -265,10 +263,10 @@ internal sealed class PlayerNameMeta : MonoBehaviour
 		// capturing again on the next call.
 		if (!EnsureCaptured())
 		{
-			string text2 = ((text.Length == 0) ? baseText : (baseText + text));
-			if (!string.Equals(label.text, text2, StringComparison.Ordinal))
+			string combined = ((text.Length == 0) ? baseText : (baseText + text));
+			if (!string.Equals(label.text, combined, StringComparison.Ordinal))
 			{
-				label.text = text2;
+				label.text = combined;
 			}
 			return;
 		}
@@ -343,11 +341,11 @@ internal sealed class PlayerNameMeta : MonoBehaviour
 		{
 			baseWidthFit = widthFitter.horizontalFit;
 		}
-		AllyCardController componentInParent = GetComponentInParent<AllyCardController>();
-		if (componentInParent != null && componentInParent.layoutElement != null)
+		AllyCardController card = GetComponentInParent<AllyCardController>();
+		if (card != null && card.layoutElement != null)
 		{
-			heightTarget = componentInParent.layoutElement;
-			row = componentInParent.rectTransform;
+			heightTarget = card.layoutElement;
+			row = card.rectTransform;
 		}
 		else
 		{
@@ -355,9 +353,9 @@ internal sealed class PlayerNameMeta : MonoBehaviour
 			heightTarget = row.GetComponent<LayoutElement>();
 		}
 		float height = row.rect.height;
-		float num = ((heightTarget != null) ? heightTarget.preferredHeight : 0f);
+		float preferred = ((heightTarget != null) ? heightTarget.preferredHeight : 0f);
 		// A preferred height of 1 or less counts as unset, so the row's current height is used.
-		basePreferredHeight = ((num > 1f) ? num : height);
+		basePreferredHeight = ((preferred > 1f) ? preferred : height);
 		baseMinHeight = ((heightTarget != null) ? heightTarget.minHeight : 0f);
 		if (basePreferredHeight <= 1f)
 		{
@@ -382,21 +380,21 @@ internal sealed class PlayerNameMeta : MonoBehaviour
 		measuredWidth = width;
 		// Extra height is the full text's height minus one line ("Ay"). For example, 48 - 20 = 28,
 		// added to a base of 40, gives 68.
-		float y = label.GetPreferredValues(shownText, width, 0f).y;
-		if (y < 1f)
+		float fullHeight = label.GetPreferredValues(shownText, width, 0f).y;
+		if (fullHeight < 1f)
 		{
 			// No height yet, so the width stays unmeasured and LateUpdate tries again.
 			measuredWidth = -1f;
 			return;
 		}
-		float y2 = label.GetPreferredValues("Ay", width, 0f).y;
-		float num = Mathf.Max(0f, y - y2);
-		bool flag = num > 0.5f;
-		expanded = flag;
-		label.alignment = (flag ? TopAlignment(baseAlignment) : baseAlignment);
-		float num2 = basePreferredHeight + num;
+		float lineHeight = label.GetPreferredValues("Ay", width, 0f).y;
+		float extraHeight = Mathf.Max(0f, fullHeight - lineHeight);
+		bool grow = extraHeight > HeightSlack;
+		expanded = grow;
+		label.alignment = (grow ? TopAlignment(baseAlignment) : baseAlignment);
+		float targetHeight = basePreferredHeight + extraHeight;
 		// Within half a unit, skip the change so layout is not rebuilt every frame.
-		if (Mathf.Abs(appliedHeight - num2) < 0.5f)
+		if (Mathf.Abs(appliedHeight - targetHeight) < HeightSlack)
 		{
 			return;
 		}
@@ -405,11 +403,11 @@ internal sealed class PlayerNameMeta : MonoBehaviour
 			heightTarget = row.gameObject.AddComponent<LayoutElement>();
 			baseMinHeight = 0f;
 		}
-		appliedHeight = num2;
-		heightTarget.preferredHeight = num2;
+		appliedHeight = targetHeight;
+		heightTarget.preferredHeight = targetHeight;
 		// The min height is pinned while expanded so the layout cannot squeeze the row back.
-		heightTarget.minHeight = (flag ? num2 : baseMinHeight);
-		row.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num2);
+		heightTarget.minHeight = (grow ? targetHeight : baseMinHeight);
+		row.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, targetHeight);
 		LayoutRebuilder.MarkLayoutForRebuild(row);
 	}
 
@@ -417,7 +415,7 @@ internal sealed class PlayerNameMeta : MonoBehaviour
 	{
 		expanded = false;
 		measuredWidth = -1f;
-		if (!(row == null) && !(appliedHeight < 0f) && !(Mathf.Abs(appliedHeight - basePreferredHeight) < 0.5f))
+		if (!(row == null) && !(appliedHeight < 0f) && !(Mathf.Abs(appliedHeight - basePreferredHeight) < HeightSlack))
 		{
 			appliedHeight = basePreferredHeight;
 			if (heightTarget != null)
@@ -484,7 +482,7 @@ internal sealed class NetworkDebugDriver : MonoBehaviour
 	private void Update()
 	{
 		NetworkLinkDebug.PublishLocalVersion();
-		bool flag = NetworkLinkDebug.Tick();
+		bool sampled = NetworkLinkDebug.Tick();
 		// On the first frame with the overlay off, every card is rewritten once; after that,
 		// destroyed cards are only pruned.
 		if (!SteamP2PSettings.DebugOverlay)
@@ -501,7 +499,7 @@ internal sealed class NetworkDebugDriver : MonoBehaviour
 			return;
 		}
 		overlayWasOn = true;
-		if (!flag)
+		if (!sampled)
 		{
 			DropDestroyed();
 		}
@@ -513,44 +511,44 @@ internal sealed class NetworkDebugDriver : MonoBehaviour
 
 	private static void DropDestroyed()
 	{
-		int num = 0;
+		int kept = 0;
 		for (int i = 0; i < SeenCards.Count; i++)
 		{
-			AllyCardController val = SeenCards[i];
+			AllyCardController card = SeenCards[i];
 			// Unity's bool check catches destroyed cards, and survivors are compacted in place,
 			// keeping their order.
-			if (val)
+			if (card)
 			{
-				if (num != i)
+				if (kept != i)
 				{
-					SeenCards[num] = val;
+					SeenCards[kept] = card;
 				}
-				num++;
+				kept++;
 			}
 		}
-		if (num < SeenCards.Count)
+		if (kept < SeenCards.Count)
 		{
-			SeenCards.RemoveRange(num, SeenCards.Count - num);
+			SeenCards.RemoveRange(kept, SeenCards.Count - kept);
 		}
 	}
 
 	private static void WriteSeen()
 	{
 		// Iterates backwards so RemoveAt does not skip the next card.
-		for (int num = SeenCards.Count - 1; num >= 0; num--)
+		for (int i = SeenCards.Count - 1; i >= 0; i--)
 		{
-			AllyCardController val = SeenCards[num];
-			if (!val)
+			AllyCardController card = SeenCards[i];
+			if (!card)
 			{
-				SeenCards.RemoveAt(num);
+				SeenCards.RemoveAt(i);
 			}
-			else if (IsPlayer(val.sourceMaster))
+			else if (IsPlayer(card.sourceMaster))
 			{
-				NetworkDebugText.Apply(val.nameLabel, SteamIdOf(val.sourceMaster));
+				NetworkDebugText.Apply(card.nameLabel, SteamIdOf(card.sourceMaster));
 			}
 			else
 			{
-				NetworkDebugText.Clear(val.nameLabel);
+				NetworkDebugText.Clear(card.nameLabel);
 			}
 		}
 	}
@@ -562,10 +560,10 @@ internal sealed class NetworkDebugDriver : MonoBehaviour
 
 	internal static ulong SteamIdOf(CharacterMaster master)
 	{
-		NetworkUser obj = ((master != null) ? master.playerCharacterMasterController?.networkUser : null);
-		if (obj != null)
+		NetworkUser user = ((master != null) ? master.playerCharacterMasterController?.networkUser : null);
+		if (user != null)
 		{
-			return obj.id.steamId.ID;
+			return user.id.steamId.ID;
 		}
 		return 0uL;
 	}
@@ -610,41 +608,41 @@ public static class NetworkDebugAllyCardLayoutPatch
 	/// </summary>
 	private static void Postfix(AllyCardManager __instance)
 	{
-		RectTransform component = (RectTransform)__instance.transform;
-		bool flag = false;
-		for (int i = 0; i < component.childCount; i++)
+		RectTransform container = (RectTransform)__instance.transform;
+		bool anyExpanded = false;
+		for (int i = 0; i < container.childCount; i++)
 		{
-			Transform val = component.GetChild(i);
-			if (val.gameObject.activeSelf)
+			Transform child = container.GetChild(i);
+			if (child.gameObject.activeSelf)
 			{
-				PlayerNameMeta componentInChildren = val.GetComponentInChildren<PlayerNameMeta>();
-				if (componentInChildren != null && componentInChildren.IsExpanded)
+				PlayerNameMeta meta = child.GetComponentInChildren<PlayerNameMeta>();
+				if (meta != null && meta.IsExpanded)
 				{
-					flag = true;
+					anyExpanded = true;
 					break;
 				}
 			}
 		}
-		if (flag)
+		if (anyExpanded)
 		{
-			float num = 0f;
-			for (int j = 0; j < component.childCount; j++)
+			float top = 0f;
+			for (int j = 0; j < container.childCount; j++)
 			{
-				Transform val2 = component.GetChild(j);
-				if (!val2.gameObject.activeSelf)
+				Transform child = container.GetChild(j);
+				if (!child.gameObject.activeSelf)
 				{
 					continue;
 				}
-				RectTransform val3 = (RectTransform)val2;
-				LayoutElement component2 = val2.GetComponent<LayoutElement>();
+				RectTransform childRect = (RectTransform)child;
+				LayoutElement layout = child.GetComponent<LayoutElement>();
 				// A preferred height of 1 or less counts as unset, so the current rect height is
 				// used.
-				float num2 = ((component2 != null && component2.preferredHeight > 1f) ? component2.preferredHeight : val3.rect.height);
-				val3.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num2);
-				Vector2 anchoredPosition = val3.anchoredPosition;
-				anchoredPosition.y = num;
-				val3.anchoredPosition = anchoredPosition;
-				num -= num2;
+				float height = ((layout != null && layout.preferredHeight > 1f) ? layout.preferredHeight : childRect.rect.height);
+				childRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
+				Vector2 anchoredPosition = childRect.anchoredPosition;
+				anchoredPosition.y = top;
+				childRect.anchoredPosition = anchoredPosition;
+				top -= height;
 			}
 		}
 	}
