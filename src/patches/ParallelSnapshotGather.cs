@@ -121,11 +121,10 @@ internal static partial class ParallelSnapshotGather
 
     internal static CharacterNetworkTransform.Snapshot BuildCharacterSnapshot(CharacterNetworkTransform character)
     {
-        var characterDirection = character.characterDirection;
         // With a characterDirection, SnapshotFromPose replaces the rotation with pitch and yaw, so
         // identity is only a placeholder. The transform rotation is read only when there is no
         // direction.
-        var rotation = characterDirection ? Quaternion.identity : character.transform.rotation;
+        var rotation = character.characterDirection ? Quaternion.identity : character.transform.rotation;
         Vector3 position;
         // A failed motor read falls back to the transform for both position and rotation.
         if (!TryMotorPosition(character, out position))
@@ -361,9 +360,9 @@ internal static partial class ParallelSnapshotGather
         Managers.Clear();
         for (var i = 0; i < characterCount; i++)
         {
-            var pending = Characters[i];
-            var character = pending.Character;
-            var manager = pending.Manager;
+            var queued = Characters[i];
+            var character = queued.Character;
+            var manager = queued.Manager;
             if (!character || manager == null) continue;
             if (!TryReadCharacterPose(character, projectileCount + i, jobCount, motorCharacters,
                     out var position, out var rotation)) continue;
@@ -389,7 +388,7 @@ internal static partial class ParallelSnapshotGather
         }
     }
 
-    private static bool TryReadCharacterPose(CharacterNetworkTransform character, int pose,
+    private static bool TryReadCharacterPose(CharacterNetworkTransform character, int slot,
         int jobCount, bool motorCharacters, out Vector3 position, out Quaternion rotation)
     {
         if (motorCharacters && TryMotorPosition(character, out position))
@@ -402,15 +401,15 @@ internal static partial class ParallelSnapshotGather
         {
             // Character slots follow the projectile slots in the job, at projectileCount + i. An
             // invalid slot skips that character for this step.
-            if (pose >= jobCount || valid[pose] == 0)
+            if (slot >= jobCount || valid[slot] == 0)
             {
                 position = default;
                 rotation = default;
                 return false;
             }
 
-            position = positions[pose];
-            rotation = rotations[pose];
+            position = positions[slot];
+            rotation = rotations[slot];
             return true;
         }
 
