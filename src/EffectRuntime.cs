@@ -29,7 +29,7 @@ namespace ROR_O
         /// thread.
         /// </summary>
         private static readonly StringBuilder statusBuilder = new StringBuilder(384);
-        private static readonly Vector3 CullBounds = new Vector3(12f, 12f, 12f);
+        private static readonly Vector3 CullBoxSize = new Vector3(12f, 12f, 12f);
         /// <summary>
         /// Reused every pass so computing frustum planes allocates nothing.
         /// </summary>
@@ -56,7 +56,7 @@ namespace ROR_O
         private static readonly List<string> shaderTraceLines = new List<string>(6);
         private static readonly List<Material> drawMaterials = new List<Material>(8);
         private static string shaderStatusText = "Shader compile status is not ready yet.";
-        private static float shaderStatusRefresh;
+        private static float lastShaderStatusRefresh;
         private static int shaderCursor;
         private static int shaderWarmCalls;
         private static int shaderSlowRenders;
@@ -88,14 +88,14 @@ namespace ROR_O
         internal const float ShaderStatusBlockHeight = 250f;
 
         internal static ConfigEntry<SettingsProfiles.Profile> Profile { get; private set; }
-        internal static ConfigEntry<bool> WarmEffects => warmEffects;
+        internal static ConfigEntry<bool> WarmEffectsEntry => warmEffects;
         internal static ConfigEntry<bool> KeepPoolsEntry => keepPools;
         internal static ConfigEntry<bool> KeepCopiesActiveEntry => keepCopiesActive;
         internal static ConfigEntry<int> ActiveParkLimitEntry => activeParkLimit;
         internal static ConfigEntry<bool> WarmFullPeakEntry => warmFullPeak;
         internal static ConfigEntry<bool> WarmShadersEntry => warmShaders;
         internal static ConfigEntry<int> WarmPeakCopiesEntry => warmPeakCopies;
-        internal static ConfigEntry<bool> CullSecondary => cullSecondary;
+        internal static ConfigEntry<bool> CullSecondaryEntry => cullSecondary;
         internal static ConfigEntry<float> CullDistanceEntry => cullDistance;
         internal static ConfigEntry<bool> CullOffScreenEntry => cullOffScreen;
         internal static ConfigEntry<int> CullIntervalEntry => cullInterval;
@@ -240,17 +240,17 @@ namespace ROR_O
                 prefabs[index] = prefab;
             }
 
-            GameObject pooled = prefab;
+            GameObject poolPrefab = prefab;
             // The pool is looked up by the catalog prefab when there is one, falling back to the
             // loaded prefab.
             EffectDef def = EffectCatalog.GetEffectDef((EffectIndex)index);
             if (def != null && def.prefab)
             {
-                pooled = def.prefab;
+                poolPrefab = def.prefab;
             }
 
-            EffectPools.NotePrefabSpawn(pooled);
-            int checkedOut = EffectPools.CheckoutCount(pooled);
+            EffectPools.NotePrefabSpawn(poolPrefab);
+            int checkedOut = EffectPools.CheckoutCount(poolPrefab);
             // Peaks only rise, so an effect is queued only when its checkout count sets a new
             // high.
             if (checkedOut <= peakInUse[index])
@@ -364,9 +364,9 @@ namespace ROR_O
             if (!hitchFrame && pinCursor < count)
             {
                 int pinBudget = WarmPaceSettings.EffectLoadsPerFrame;
-                int pinStarted = 0;
+                int pinsThisFrame = 0;
                 long pinClockStarted = Stopwatch.GetTimestamp();
-                while (pinStarted < pinBudget && pinCursor < count)
+                while (pinsThisFrame < pinBudget && pinCursor < count)
                 {
                     // False means a load could not start; the cursor stays put, so the same index
                     // is tried again on a later frame.
@@ -376,11 +376,11 @@ namespace ROR_O
                     }
 
                     pinCursor++;
-                    pinStarted++;
+                    pinsThisFrame++;
                     // While loading, the LoadingPhase time budget replaces the 3 ms backoff.
                     if (loading)
                     {
-                        if (LoadingPhase.BudgetExpired(pinClockStarted, pinStarted))
+                        if (LoadingPhase.BudgetExpired(pinClockStarted, pinsThisFrame))
                         {
                             break;
                         }
@@ -393,8 +393,8 @@ namespace ROR_O
                     {
                         // For example, a 10 ms step delays further warmup by 0.08 s, and the one
                         // second ceiling is reached at 125 ms.
-                        float paid = cost * 0.008f; // Back off in proportion to the spike, at most one second.
-                        warmNotBefore = Time.unscaledTime + (paid > 1f ? 1f : paid);
+                        float backoff = cost * 0.008f; // Back off in proportion to the spike, at most one second.
+                        warmNotBefore = Time.unscaledTime + (backoff > 1f ? 1f : backoff);
                         break;
                     }
                 }
@@ -469,10 +469,10 @@ namespace ROR_O
             int builtThisFrame = 0;
             // Each entry is examined at most once per frame, so an entry re-enqueued at the tail
             // below cannot make this loop spin within the same frame.
-            int examined = pending;
+            int toExamine = pending;
             long warmStarted = Stopwatch.GetTimestamp();
             int dequeuedThisFrame = 0;
-            while (examined-- > 0 && warmQueue.Count > 0)
+            while (toExamine-- > 0 && warmQueue.Count > 0)
             {
                 if (builtThisFrame >= budget)
                 {
@@ -582,7 +582,7 @@ namespace ROR_O
             float stopSqr = distance * distance;
             float resumeDistance = distance * 0.75f;
             float resumeSqr = resumeDistance * resumeDistance; // Hysteresis: never oscillate at the threshold.
-            bool offScreenGate = cullOffScreen?.Value ?? false;
+            bool testOffScreen = cullOffScreen?.Value ?? false;
             frustumReady = false; // Computed at most once per cull pass, and only if something survives the sphere test.
             Vector3 cameraPosition = cam.transform.position;
             ReadOnlyCollection<VFXAttributes> live = RoR2.VFXAttributes.readonlyVFXList;
@@ -591,7 +591,7 @@ namespace ROR_O
                 VFXAttributes attributes = live[i];
                 if (attributes)
                 {
-                    Consider(attributes, cameraPosition, stopSqr, resumeSqr, offScreenGate);
+                    Consider(attributes, cameraPosition, stopSqr, resumeSqr, testOffScreen);
                 }
             }
 
@@ -604,9 +604,9 @@ namespace ROR_O
             {
                 // Status text is rebuilt at most every 0.5 s, since building it walks every
                 // effect.
-                if (Time.unscaledTime - shaderStatusRefresh >= 0.5f)
+                if (Time.unscaledTime - lastShaderStatusRefresh >= 0.5f)
                 {
-                    shaderStatusRefresh = Time.unscaledTime;
+                    lastShaderStatusRefresh = Time.unscaledTime;
                     RefreshShaderStatus();
                 }
 
@@ -764,12 +764,12 @@ namespace ROR_O
 
         private static void OnRunDestroy(Run run)
         {
-            int released = ReleaseDirectPins();
+            int lowestReleased = ReleaseDirectPins();
             // The pin cursor rewinds to the lowest released index so those effects are loaded
             // again. -1 means nothing was released.
-            if (released >= 0 && released < pinCursor)
+            if (lowestReleased >= 0 && lowestReleased < pinCursor)
             {
-                pinCursor = released;
+                pinCursor = lowestReleased;
             }
         }
 
@@ -885,8 +885,8 @@ namespace ROR_O
                     * 1000.0 / Stopwatch.Frequency);
                 if (stepCost > ExpensiveWarmMs)
                 {
-                    float paid = stepCost * 0.008f;
-                    warmNotBefore = Time.unscaledTime + (paid > 1f ? 1f : paid);
+                    float backoff = stepCost * 0.008f;
+                    warmNotBefore = Time.unscaledTime + (backoff > 1f ? 1f : backoff);
                 }
             }
 
@@ -1046,13 +1046,13 @@ namespace ROR_O
                 // during this call. The value is in microseconds, and 1000 or more counts as slow;
                 // for example, 2500 is listed as 2.5.
                 warmCamera.Render();
-                int cost = (int)((Stopwatch.GetTimestamp() - renderStarted) * 1000000L / Stopwatch.Frequency);
+                int renderMicros = (int)((Stopwatch.GetTimestamp() - renderStarted) * 1000000L / Stopwatch.Frequency);
                 shaderWarmCalls++;
-                shaderWarmMicroseconds += cost;
-                if (cost >= 1000)
+                shaderWarmMicroseconds += renderMicros;
+                if (renderMicros >= 1000)
                 {
                     shaderSlowRenders++;
-                    PushTraceLine(prefab.name + " " + (cost / 1000.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " мс");
+                    PushTraceLine(prefab.name + " " + (renderMicros / 1000.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " мс");
                 }
             }
             catch (Exception error)
@@ -1109,9 +1109,7 @@ namespace ROR_O
             camera.enabled = false;
             camera.clearFlags = CameraClearFlags.SolidColor;
             camera.backgroundColor = Color.black;
-            // 0x80000000 is 1 << 31, the bit of WarmLayer, so WarmLayer and this mask must change
-            // together.
-            camera.cullingMask = unchecked((int)0x80000000); // This camera's bit and nothing else: the warm copy draws nowhere visible.
+            camera.cullingMask = 1 << WarmLayer; // This camera's bit and nothing else: the warm copy draws nowhere visible.
             camera.orthographic = true;
             // Size 40 shows 80 units vertically; the quad, 8 units ahead, lies within the 0.01..80
             // clip range.
@@ -1454,11 +1452,11 @@ namespace ROR_O
             drawMaterials.Add(material);
         }
 
-        private static bool MaterialsContain(Material[] materials, Material trail)
+        private static bool MaterialsContain(Material[] materials, Material material)
         {
             for (int i = 0; i < materials.Length; i++)
             {
-                if (ReferenceEquals(materials[i], trail))
+                if (ReferenceEquals(materials[i], material))
                 {
                     return true;
                 }
@@ -1698,8 +1696,8 @@ namespace ROR_O
                 * 1000.0 / Stopwatch.Frequency);
             if (batchCost > ExpensiveWarmMs)
             {
-                float paid = batchCost * 0.008f;
-                warmNotBefore = Time.unscaledTime + (paid > 1f ? 1f : paid);
+                float backoff = batchCost * 0.008f;
+                warmNotBefore = Time.unscaledTime + (backoff > 1f ? 1f : backoff);
             }
 
             // True only when a batch was actually built, so only real builds count against the
@@ -1754,7 +1752,7 @@ namespace ROR_O
         }
 
         private static void Consider(VFXAttributes attributes, Vector3 cameraPosition, float stopSqr, float resumeSqr,
-            bool offScreen)
+            bool testOffScreen)
         {
             ParticleSystem[] systems = attributes.secondaryParticleSystem;
             Light[] lights = attributes.optionalLights;
@@ -1778,7 +1776,7 @@ namespace ROR_O
             // restarts. With the default 55 it stops beyond 55 and resumes within 41.25.
             bool far = delta.sqrMagnitude > (gate.secondaryStopped ? resumeSqr : stopSqr);
             bool outsideSight = false;
-            if (!far && offScreen)
+            if (!far && testOffScreen)
             {
                 // Frustum planes are computed at most once per pass, and only when a near effect
                 // needs the off-screen test.
@@ -1795,7 +1793,7 @@ namespace ROR_O
                 if (frustumReady)
                 {
                     // Each effect is tested as a 12-unit cube centred on its position.
-                    outsideSight = !GeometryUtility.TestPlanesAABB(Frustum, new Bounds(attributes.transform.position, CullBounds));
+                    outsideSight = !GeometryUtility.TestPlanesAABB(Frustum, new Bounds(attributes.transform.position, CullBoxSize));
                 }
             }
 

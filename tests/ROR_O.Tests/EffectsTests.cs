@@ -85,9 +85,9 @@ namespace ROR_O.Tests
         [Fact]
         public void PrefabPreloadCountsItsRowThroughTheLoaderAndThroughAddressablesWhileLoading()
         {
-            using var saved = new Saved(EffectRuntime.WarmEffects, WarmPaceSettings.Entry);
+            using var saved = new Saved(EffectRuntime.WarmEffectsEntry, WarmPaceSettings.Entry);
             WarmPaceSettings.Entry.Value = WarmPace.Lazy;
-            EffectRuntime.WarmEffects.Value = true;
+            EffectRuntime.WarmEffectsEntry.Value = true;
             Game(3);
             PluginHost.Frames(1, 0.01f);
             Assert.Equal((1, 3, true), (Row("Effect prefabs").Done, Row("Effect prefabs").Total, Row("Effect prefabs").Active));
@@ -119,8 +119,8 @@ namespace ROR_O.Tests
         [Fact]
         public void SpawnsRaisingThePeakBuildIdleCopiesUpToTheCap()
         {
-            using var saved = new Saved(EffectRuntime.WarmEffects, EffectRuntime.WarmPeakCopiesEntry, EffectRuntime.WarmFullPeakEntry);
-            EffectRuntime.WarmEffects.Value = true;
+            using var saved = new Saved(EffectRuntime.WarmEffectsEntry, EffectRuntime.WarmPeakCopiesEntry, EffectRuntime.WarmFullPeakEntry);
+            EffectRuntime.WarmEffectsEntry.Value = true;
             EffectRuntime.WarmPeakCopiesEntry.Value = 2;
             EffectRuntime.WarmFullPeakEntry.Value = false;
             GameObject prefab = Game(5)[0];
@@ -149,8 +149,8 @@ namespace ROR_O.Tests
         [Fact]
         public void ShaderWarmupRendersEachPoolablePrefabOnceAndReportsIt()
         {
-            using var saved = new Saved(EffectRuntime.WarmEffects, EffectRuntime.WarmShadersEntry, EffectRuntime.ShowShaderStatusEntry);
-            EffectRuntime.WarmEffects.Value = true;
+            using var saved = new Saved(EffectRuntime.WarmEffectsEntry, EffectRuntime.WarmShadersEntry, EffectRuntime.ShowShaderStatusEntry);
+            EffectRuntime.WarmEffectsEntry.Value = true;
             EffectRuntime.WarmShadersEntry.Value = true;
             EffectRuntime.ShowShaderStatusEntry.Value = true;
             Game(6);
@@ -165,8 +165,8 @@ namespace ROR_O.Tests
         [Fact]
         public void CullingStopsFarAndOffScreenSecondariesAndResumes()
         {
-            using var saved = new Saved(EffectRuntime.CullSecondary, EffectRuntime.CullIntervalEntry, EffectRuntime.CullDistanceEntry, EffectRuntime.CullOffScreenEntry);
-            EffectRuntime.CullSecondary.Value = true;
+            using var saved = new Saved(EffectRuntime.CullSecondaryEntry, EffectRuntime.CullIntervalEntry, EffectRuntime.CullDistanceEntry, EffectRuntime.CullOffScreenEntry);
+            EffectRuntime.CullSecondaryEntry.Value = true;
             EffectRuntime.CullIntervalEntry.Value = 1;
             EffectRuntime.CullDistanceEntry.Value = 55f;
             EffectRuntime.CullOffScreenEntry.Value = true;
@@ -190,7 +190,7 @@ namespace ROR_O.Tests
                 Assert.False(At(50f)); // stays stopped until back within 75% of the distance
                 Assert.True(At(30f));
                 Assert.False(At(-20f)); // behind the camera
-                EffectRuntime.CullSecondary.Value = false;
+                EffectRuntime.CullSecondaryEntry.Value = false;
                 Assert.True(At(-20f));
             }
             finally
@@ -219,9 +219,9 @@ namespace ROR_O.Tests
         [Fact]
         public void HotCopiesParkActiveUpToTheLimitAndWakeOnCheckout()
         {
-            using var saved = new Saved(EffectRuntime.WarmEffects, EffectRuntime.KeepCopiesActiveEntry, EffectRuntime.ActiveParkLimitEntry,
-                EffectRuntime.CullSecondary, EffectRuntime.CullIntervalEntry, EffectRuntime.CullDistanceEntry);
-            EffectRuntime.WarmEffects.Value = true;
+            using var saved = new Saved(EffectRuntime.WarmEffectsEntry, EffectRuntime.KeepCopiesActiveEntry, EffectRuntime.ActiveParkLimitEntry,
+                EffectRuntime.CullSecondaryEntry, EffectRuntime.CullIntervalEntry, EffectRuntime.CullDistanceEntry);
+            EffectRuntime.WarmEffectsEntry.Value = true;
             EffectRuntime.KeepCopiesActiveEntry.Value = true;
             EffectRuntime.ActiveParkLimitEntry.Value = 1;
             GameObject lit = Game(9)[1];
@@ -230,7 +230,7 @@ namespace ROR_O.Tests
             Until(() => Row("Effect prefabs")?.Done == 9);
 
             // A copy that culling darkened parks unlit and wakes lit; the prefab's light is not the copy's.
-            EffectRuntime.CullSecondary.Value = true;
+            EffectRuntime.CullSecondaryEntry.Value = true;
             EffectRuntime.CullIntervalEntry.Value = 1;
             EffectRuntime.CullDistanceEntry.Value = 55f;
             Run run = StartRun();
@@ -336,8 +336,8 @@ namespace ROR_O.Tests
         [Fact]
         public void StatusPanelDrawsAndStatusLogsOnceASecond()
         {
-            using var saved = new Saved(EffectRuntime.WarmEffects, EffectRuntime.ShowStatusEntry, EffectRuntime.LogStatusEntry);
-            EffectRuntime.WarmEffects.Value = true;
+            using var saved = new Saved(EffectRuntime.WarmEffectsEntry, EffectRuntime.ShowStatusEntry, EffectRuntime.LogStatusEntry);
+            EffectRuntime.WarmEffectsEntry.Value = true;
             Game(11);
             EffectRuntime.ShowStatusEntry.Value = true;
             Until(() => GUI.Drawn.Any(d => d.Text.StartsWith("Effects 11\n")));
@@ -353,9 +353,9 @@ namespace ROR_O.Tests
         [Fact]
         public void LoadingRingsShowTheRowsWithPercentAndFadeWhenDone()
         {
-            using var saved = new Saved(EffectRuntime.WarmEffects, WarmPaceSettings.Entry);
+            using var saved = new Saved(EffectRuntime.WarmEffectsEntry, WarmPaceSettings.Entry);
             WarmPaceSettings.Entry.Value = WarmPace.Lazy;
-            EffectRuntime.WarmEffects.Value = true;
+            EffectRuntime.WarmEffectsEntry.Value = true;
             Game(12);
             PluginHost.Frames(2, 0.01f);
             GUIDrawn label = GUI.Drawn.Single(d => d.Text == "Effect prefabs");
@@ -372,9 +372,9 @@ namespace ROR_O.Tests
         {
             ConfigEntryBase[] entries =
             {
-                EffectRuntime.WarmEffects, EffectRuntime.KeepPoolsEntry, EffectRuntime.KeepCopiesActiveEntry,
+                EffectRuntime.WarmEffectsEntry, EffectRuntime.KeepPoolsEntry, EffectRuntime.KeepCopiesActiveEntry,
                 EffectRuntime.ActiveParkLimitEntry, EffectRuntime.WarmFullPeakEntry, EffectRuntime.WarmShadersEntry,
-                EffectRuntime.WarmPeakCopiesEntry, EffectRuntime.CullSecondary, EffectRuntime.CullDistanceEntry,
+                EffectRuntime.WarmPeakCopiesEntry, EffectRuntime.CullSecondaryEntry, EffectRuntime.CullDistanceEntry,
                 EffectRuntime.CullOffScreenEntry, EffectRuntime.CullIntervalEntry, EffectRuntime.Profile,
             };
             using var saved = new Saved(entries);

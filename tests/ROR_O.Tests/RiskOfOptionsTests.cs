@@ -44,7 +44,7 @@ namespace ROR_O.Tests
         {
             PluginHost.Start();
             ConfigEntry<bool> hitchWatch = HitchWatchSettings.EnabledEntry;
-            ConfigEntry<bool> cull = EffectRuntime.CullSecondary;
+            ConfigEntry<bool> cull = EffectRuntime.CullSecondaryEntry;
             bool hitchBefore = hitchWatch.Value, cullBefore = cull.Value;
             try
             {
