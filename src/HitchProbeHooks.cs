@@ -55,10 +55,10 @@ namespace ROR_O
             installed = false;
         }
 
-        private static void TryPatch(Harmony harmony, Type type, string method, string probe, params Type[] args)
+        private static void TryPatch(Harmony harmony, Type type, string method, string probe, params Type[] parameterTypes)
         {
             // With no argument types the method is looked up by name alone.
-            MethodInfo target = args.Length == 0 ? AccessTools.Method(type, method) : AccessTools.Method(type, method, args);
+            MethodInfo target = parameterTypes.Length == 0 ? AccessTools.Method(type, method) : AccessTools.Method(type, method, parameterTypes);
             if (target == null)
             {
                 // A missing method skips only this probe, and the rest are still patched.

@@ -701,21 +701,21 @@ internal sealed partial class HitchWatch : MonoBehaviour
         }
 
         // Times are averaged per frame, but GcBytes stays the window's total growth.
-        double divide = 1.0 / totals.Frames;
+        double perFrame = 1.0 / totals.Frames;
         FrameSnapshot average = new()
         {
-            FrameMs = (float)(totals.FrameMs * divide),
-            CpuMs = (float)(totals.CpuMs * divide),
-            RenderMs = (float)(totals.RenderMs * divide),
-            ScriptsMs = (float)(totals.ScriptsMs * divide),
-            LateMs = (float)(totals.LateMs * divide),
-            FixedMs = (float)(totals.FixedMs * divide),
-            PhysicsMs = (float)(totals.PhysicsMs * divide),
-            CanvasMs = (float)(totals.CanvasMs * divide),
-            AnimMs = (float)(totals.AnimMs * divide),
-            ParticlesMs = (float)(totals.ParticlesMs * divide),
-            GcMs = (float)(totals.GcMs * divide),
-            WaitMs = (float)(totals.WaitMs * divide),
+            FrameMs = (float)(totals.FrameMs * perFrame),
+            CpuMs = (float)(totals.CpuMs * perFrame),
+            RenderMs = (float)(totals.RenderMs * perFrame),
+            ScriptsMs = (float)(totals.ScriptsMs * perFrame),
+            LateMs = (float)(totals.LateMs * perFrame),
+            FixedMs = (float)(totals.FixedMs * perFrame),
+            PhysicsMs = (float)(totals.PhysicsMs * perFrame),
+            CanvasMs = (float)(totals.CanvasMs * perFrame),
+            AnimMs = (float)(totals.AnimMs * perFrame),
+            ParticlesMs = (float)(totals.ParticlesMs * perFrame),
+            GcMs = (float)(totals.GcMs * perFrame),
+            WaitMs = (float)(totals.WaitMs * perFrame),
             GcBytes = totals.GcBytes
         };
 
