@@ -144,9 +144,9 @@ namespace ROR_O.patches {
                 // The LoopMarker stage also identifies an earlier insertion, so installing twice
                 // leaves the loop unchanged.
                 if (systems.Exists(system => system.type == typeof(LoopMarker))) return true;
-                int lateUpdate = systems.FindIndex(system => system.type == typeof(PreLateUpdate.ScriptRunBehaviourLateUpdate));
-                if (lateUpdate < 0) return false;
-                systems.Insert(lateUpdate + 1, new PlayerLoopSystem {
+                int lateUpdateIndex = systems.FindIndex(system => system.type == typeof(PreLateUpdate.ScriptRunBehaviourLateUpdate));
+                if (lateUpdateIndex < 0) return false;
+                systems.Insert(lateUpdateIndex + 1, new PlayerLoopSystem {
                     type = typeof(LoopMarker),
                     updateDelegate = RunFrame
                 });
@@ -670,7 +670,7 @@ namespace ROR_O.patches {
                 }
                 int start = slot.ParticleStart;
                 for (int j = 0; j < slot.ParticleObjects.Length; j++) {
-                    ParticleState particle = particleState[start + j];
+                    ParticleState state = particleState[start + j];
                     Transform transform = slot.ParticleTransforms[j];
                     if (transform) {
                         // The root particle keeps its position and takes only the aimed rotation.
@@ -678,7 +678,7 @@ namespace ROR_O.patches {
                         if (j == 0) {
                             if ((outFlags[start] & RotationChanged) != 0) transform.rotation = outRotation[start];
                         } else {
-                            transform.SetPositionAndRotation(particle.Position, outRotation[start + j]);
+                            transform.SetPositionAndRotation(state.Position, outRotation[start + j]);
                         }
                     }
                 }
@@ -1117,10 +1117,10 @@ namespace ROR_O.patches {
                     // A parent with more than one child keeps its rotation. Otherwise it is turned
                     // so that its rest offset to the child points at the simulated child.
                     if (Particles[parentIndex].TransformIndex >= 0 && ChildCounts[parentIndex] <= 1) {
-                        Vector3 childPosition = particle.TransformIndex >= 0 ? LocalPosition[particle.TransformIndex] : particle.EndOffset;
+                        Vector3 childLocalPosition = particle.TransformIndex >= 0 ? LocalPosition[particle.TransformIndex] : particle.EndOffset;
                         Quaternion parentRotation = OutRotation[parentIndex];
                         Vector3 target = State[start + i].Position - State[parentIndex].Position;
-                        OutRotation[parentIndex] = FromToRotation(parentRotation * childPosition, target) * parentRotation;
+                        OutRotation[parentIndex] = FromToRotation(parentRotation * childLocalPosition, target) * parentRotation;
                         OutFlags[parentIndex] = RotationChanged;
                     }
                     // A child with a transform inherits its parent's new rotation times its own

@@ -69,7 +69,7 @@ namespace ROR_O.patches {
         private const float VersionProbeIntervalSeconds = 1.0f;
         private const float VersionWaitSeconds = 5.0f;
         private const float RepublishDelaySeconds = 1.5f;
-        private const int RepublishBursts = 3;
+        private const int RepublishWrites = 3;
         private const float SelfCheckIntervalSeconds = 5.0f;
         private const string NoSessionText = "no session";
         private const string ToHostNoDataText = "to host · no data";
@@ -92,12 +92,12 @@ namespace ROR_O.patches {
                 return;
             }
             int members = lobby.NumMembers;
-            // Membership change: up to RepublishBursts writes, 1.5 s apart, the first one right
+            // Membership change: up to RepublishWrites writes, 1.5 s apart, the first one right
             // away. For example, a change at t=10 writes at 10, 11.5 and 13.
             if (members != trackedMemberCount) {
                 // Republish a few times whenever the lobby membership changes.
                 trackedMemberCount = members;
-                republishLeft = RepublishBursts;
+                republishLeft = RepublishWrites;
                 nextRepublishTime = 0.0f;
             } else if (republishLeft <= 0 && publishedVersion == version && LocalSteamId != 0
                     && Time.unscaledTime >= nextSelfCheckTime) {

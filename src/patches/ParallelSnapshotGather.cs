@@ -157,17 +157,17 @@ internal static partial class ParallelSnapshotGather
         // or join.
         var hasFlush = systems.Exists(system => system.type == typeof(ParallelSnapshotFixedTail));
         var hasBeforePhysics = systems.Exists(system => system.type == typeof(ParallelSnapshotBeforePhysics));
-        var fixedScripts =
+        var fixedScriptsIndex =
             systems.FindIndex(system => system.type == typeof(FixedUpdate.ScriptRunBehaviourFixedUpdate));
-        var physics = systems.FindIndex(system => system.type == typeof(FixedUpdate.PhysicsFixedUpdate));
+        var physicsIndex = systems.FindIndex(system => system.type == typeof(FixedUpdate.PhysicsFixedUpdate));
 
         // Immediately before PhysicsFixedUpdate.
-        if (!hasBeforePhysics && physics >= 0)
+        if (!hasBeforePhysics && physicsIndex >= 0)
         {
-            // Inserting here first keeps the fixedScripts index valid while the fixed scripts come
+            // Inserting here first keeps fixedScriptsIndex valid while the fixed scripts come
             // before physics. The flush then lands between them, giving: fixed scripts, tail
             // flush, ..., join, PhysicsFixedUpdate.
-            systems.Insert(physics, new PlayerLoopSystem
+            systems.Insert(physicsIndex, new PlayerLoopSystem
             {
                 type = typeof(ParallelSnapshotBeforePhysics),
                 updateDelegate = JoinBeforePhysics
@@ -187,7 +187,7 @@ internal static partial class ParallelSnapshotGather
         {
             var flush =
                 new PlayerLoopSystem { type = typeof(ParallelSnapshotFixedTail), updateDelegate = Flush };
-            if (fixedScripts < 0)
+            if (fixedScriptsIndex < 0)
             {
                 systems.Add(flush);
                 if (!loggedAnchor)
@@ -198,7 +198,7 @@ internal static partial class ParallelSnapshotGather
                 }
             }
             else
-                systems.Insert(fixedScripts + 1, flush);
+                systems.Insert(fixedScriptsIndex + 1, flush);
         }
 
         stage.subSystemList = systems.ToArray();
