@@ -23,19 +23,19 @@ namespace ROR_O
         /// <summary>
         /// Per-copy record of what parking changed. Each bool array lines up index for index with
         /// the component array it follows. Hidden is set once renderers are turned off. Counted
-        /// means the copy holds a slot in activeParked and activeParkList. HotSpawns is the
+        /// means the copy holds a slot in activeParked and activeParkList. SpawnsWhenParked is the
         /// prefab's spawn count when it was parked.
         /// </summary>
         private sealed class ParkedCopy
         {
             internal readonly Renderer[] Renderers;
-            internal readonly bool[] WasEnabled;
+            internal readonly bool[] RendererWasEnabled;
             internal readonly Light[] Lights;
             internal readonly bool[] LightWasEnabled;
             internal bool Hidden;
             internal bool Counted;
             internal bool NeedsOmniPlay;
-            internal int HotSpawns;
+            internal int SpawnsWhenParked;
             internal DestroyOnTimer[] Timers = Array.Empty<DestroyOnTimer>();
             internal bool[] TimerWasEnabled = Array.Empty<bool>();
             internal DestroyOnParticleEnd[] ParticleEnds = Array.Empty<DestroyOnParticleEnd>();
@@ -45,7 +45,7 @@ namespace ROR_O
             internal ParkedCopy(Renderer[] renderers, Light[] lights)
             {
                 Renderers = renderers;
-                WasEnabled = new bool[renderers.Length];
+                RendererWasEnabled = new bool[renderers.Length];
                 Lights = lights;
                 LightWasEnabled = new bool[lights.Length];
             }
@@ -122,7 +122,7 @@ namespace ROR_O
         /// <summary>
         /// Above zero only while ReleaseColderPark deactivates an evicted copy.
         /// </summary>
-        private static int parkDepth;
+        private static int evictionDepth;
         private static int parkKept;
         private static int parkUncounted;
         private static int parkCold;
@@ -442,8 +442,7 @@ namespace ROR_O
                 }
             }
 
-            MethodInfo[] getters = typeof(EffectManager).GetMethods(BindingFlags.Public | BindingFlags.Static);
-            foreach (MethodInfo getter in getters)
+            foreach (MethodInfo getter in typeof(EffectManager).GetMethods(BindingFlags.Public | BindingFlags.Static))
             {
                 // Only overloads returning EffectManagerHelper match the postfix's __result
                 // parameter.
@@ -455,8 +454,7 @@ namespace ROR_O
                     postfix: new HarmonyMethod(typeof(EffectPools), nameof(WakeParkedCopy)));
             }
 
-            MethodInfo[] activators = typeof(EffectManager).GetMethods(BindingFlags.Public | BindingFlags.Static);
-            foreach (MethodInfo activator in activators)
+            foreach (MethodInfo activator in typeof(EffectManager).GetMethods(BindingFlags.Public | BindingFlags.Static))
             {
                 if (activator.Name != "GetAndActivatePooledEffect")
                 {
@@ -604,15 +602,15 @@ namespace ROR_O
                     continue;
                 }
                 list[i].operand = helperComponent;
-                CodeInstruction extra = list[i + 1];
+                CodeInstruction removedCall = list[i + 1];
                 // The dropped GetComponent call may carry branch labels or exception block
                 // markers. They move to the next instruction so jumps still land at the same
                 // point.
                 list.RemoveAt(i + 1);
                 if (i + 1 < list.Count)
                 {
-                    list[i + 1].MoveLabelsFrom(extra);
-                    list[i + 1].MoveBlocksFrom(extra);
+                    list[i + 1].MoveLabelsFrom(removedCall);
+                    list[i + 1].MoveBlocksFrom(removedCall);
                 }
                 replaced++;
                 break;
@@ -774,7 +772,7 @@ namespace ROR_O
             // ReturnObject: parking off or copy gone, inside an eviction's SetActive(false),
             // prefab never noted, too few spawns, and at ActiveParkLimit with no colder copy to
             // evict.
-            if (!EffectRuntime.KeepCopiesActive || !inReturnObject || parkDepth > 0)
+            if (!EffectRuntime.KeepCopiesActive || !inReturnObject || evictionDepth > 0)
             {
                 return true;
             }
@@ -843,14 +841,14 @@ namespace ROR_O
                 inReturnObject.gameObject.SetActive(false);
                 return true;
             }
-            // Only a copy that is still active and hidden after the push takes a slot. HotSpawns
-            // stores the spawn count at this moment for later eviction comparisons.
+            // Only a copy that is still active and hidden after the push takes a slot.
+            // SpawnsWhenParked stores the spawn count at this moment for later eviction comparisons.
             if (parkedActive && inReturnObject.gameObject.activeSelf
                 && Parked.TryGetValue(inReturnObject, out ParkedCopy tracked) && tracked != null && tracked.Hidden)
             {
                 activeParked++;
                 tracked.Counted = true;
-                tracked.HotSpawns = spawns;
+                tracked.SpawnsWhenParked = spawns;
                 parkKept++;
                 if (!activeParkList.Contains(inReturnObject))
                 {
@@ -886,9 +884,9 @@ namespace ROR_O
                     continue;
                 }
                 if (Parked.TryGetValue(helper, out ParkedCopy tracked) && tracked != null && tracked.Counted
-                    && tracked.HotSpawns < coldest)
+                    && tracked.SpawnsWhenParked < coldest)
                 {
-                    coldest = tracked.HotSpawns;
+                    coldest = tracked.SpawnsWhenParked;
                     index = i;
                 }
             }
@@ -914,17 +912,17 @@ namespace ROR_O
             parkEvicted++;
             if (coldHelper && coldHelper.gameObject.activeSelf)
             {
-                // Raising parkDepth makes any ReturnObject reached during this SetActive(false)
+                // Raising evictionDepth makes any ReturnObject reached during this SetActive(false)
                 // run the original path instead of parking again. The finally keeps the depth
                 // balanced if SetActive throws.
-                parkDepth++;
+                evictionDepth++;
                 try
                 {
                     coldHelper.gameObject.SetActive(false);
                 }
                 finally
                 {
-                    parkDepth--;
+                    evictionDepth--;
                 }
             }
             return true;
@@ -1055,7 +1053,7 @@ namespace ROR_O
         private static void RestoreParked(EffectManagerHelper helper, ParkedCopy parked)
         {
             Renderer[] renderers = parked.Renderers;
-            bool[] wasEnabled = parked.WasEnabled;
+            bool[] wasEnabled = parked.RendererWasEnabled;
             int count = renderers.Length < wasEnabled.Length ? renderers.Length : wasEnabled.Length;
             for (int i = 0; i < count; i++)
             {
@@ -1148,10 +1146,10 @@ namespace ROR_O
                 Renderer renderer = renderers[i];
                 if (!renderer)
                 {
-                    parked.WasEnabled[i] = false;
+                    parked.RendererWasEnabled[i] = false;
                     continue;
                 }
-                parked.WasEnabled[i] = renderer.enabled;
+                parked.RendererWasEnabled[i] = renderer.enabled;
                 renderer.enabled = false;
             }
             parked.Hidden = true;

@@ -43,7 +43,7 @@ namespace ROR_O
         private sealed class Group
         {
             public string Section = "";
-            public bool Existed;
+            public bool HadSavedProfile;
             // Set when the profile was detected from the entries rather than read as a saved preset.
             public bool Detected;
             public ConfigEntry<Profile> ProfileEntry;
@@ -76,11 +76,11 @@ namespace ROR_O
 
             // Checked before Bind, so a Profile value that is only the Bind default is not
             // mistaken for a saved one.
-            bool existed = HasKey(config.ConfigFilePath, section, "Profile");
+            bool hadSavedProfile = HasKey(config.ConfigFilePath, section, "Profile");
             current = new Group
             {
                 Section = section,
-                Existed = existed,
+                HadSavedProfile = hadSavedProfile,
                 ProfileEntry = config.Bind(section, "Profile", Profile.Custom,
                     description ?? OptionCopy.Profile),
             };
@@ -122,10 +122,10 @@ namespace ROR_O
             option.Subscribe(delegate
             {
                 if (suppress > 0) return;
-                Profile now = Detect(group);
+                Profile detected = Detect(group);
                 // A single edit can land on another preset as well as on Custom, so the profile is
                 // detected again rather than set to Custom.
-                if (group.ProfileEntry.Value != now) AssignProfile(group, now);
+                if (group.ProfileEntry.Value != detected) AssignProfile(group, detected);
             });
 
             // Where the profile was detected, the new option keeps its own value and the profile is
@@ -159,8 +159,8 @@ namespace ROR_O
                 option.Subscribe(delegate
                 {
                     if (suppress > 0) return;
-                    Profile now = Detect(group);
-                    if (group.ProfileEntry.Value != now) AssignProfile(group, now);
+                    Profile detected = Detect(group);
+                    if (group.ProfileEntry.Value != detected) AssignProfile(group, detected);
                 });
         }
 
@@ -181,7 +181,7 @@ namespace ROR_O
         {
             // No saved profile, or Custom: recognise a matching preset,
             // otherwise read as Custom. A saved preset is applied.
-            if (!group.Existed || group.ProfileEntry.Value == Profile.Custom)
+            if (!group.HadSavedProfile || group.ProfileEntry.Value == Profile.Custom)
             {
                 group.Detected = true;
                 AssignProfile(group, Detect(group));
@@ -282,14 +282,14 @@ namespace ROR_O
             return true;
         }
 
-        private static bool ValuesEqual(object current, object expected)
+        private static bool ValuesEqual(object actual, object expected)
         {
             // Floats within a small tolerance still count as the same preset.
-            if (current is float a && expected is float b)
+            if (actual is float a && expected is float b)
                 return Math.Abs(a - b) <= 1e-4f;
             // Boxed values of different types never compare equal, so each preset value must have
             // the entry's own type, as the Add overloads ensure.
-            return Equals(current, expected);
+            return Equals(actual, expected);
         }
 
         // Scans the raw file for the key inside the given section.

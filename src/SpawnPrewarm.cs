@@ -65,7 +65,7 @@ namespace ROR_O
         // How long a respawned remote player cannot be hurt.
         private const float LateSpawnImmunitySeconds = 5f;
 
-        internal static ConfigEntry<global::ROR_O.SettingsProfiles.Profile> Profile { get; private set; }
+        internal static ConfigEntry<SettingsProfiles.Profile> Profile { get; private set; }
         internal static ConfigEntry<bool> EnableEntry { get { return enable; } }
         internal static ConfigEntry<bool> WarmBossesEntry { get { return warmBosses; } }
         internal static ConfigEntry<bool> SkipLongFramesEntry { get { return skipLongFrames; } }
@@ -371,11 +371,11 @@ namespace ROR_O
             // No early return, so Enqueue and Release reach every reference even after one is
             // found not ready.
             var ready = true;
-            if (locator.modelTransform.TryGetComponent<ModelSkinController>(out var skins) && skins != null)
+            if (locator.modelTransform.TryGetComponent<ModelSkinController>(out var skinController) && skinController != null)
             {
-                if (!VisitReference(skins.animatorControllerRef, visit)) ready = false;
-                if (!VisitReference(skins.avatarRef, visit)) ready = false;
-                var skinList = skins.skins;
+                if (!VisitReference(skinController.animatorControllerRef, visit)) ready = false;
+                if (!VisitReference(skinController.avatarRef, visit)) ready = false;
+                var skinList = skinController.skins;
                 if (skinList != null)
                 {
                     foreach (var skin in skinList)
